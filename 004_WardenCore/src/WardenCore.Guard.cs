@@ -110,6 +110,6 @@ namespace WardenCore
             CacheValid = true;
         }
 
-        public void MarkCacheFetchFailed() { }
+        public void MarkCacheFetchFailed() => CacheValid = false;
     }
 }

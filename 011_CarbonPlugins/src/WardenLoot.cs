@@ -14,6 +14,7 @@ namespace Carbon.Plugins
     {
         private LootData _data;
         private Dictionary<string, List<LootProfile>> _profileCache = new();
+        private readonly System.Random _random = new System.Random();
 
         private class LootData
         {
@@ -94,6 +95,30 @@ namespace Carbon.Plugins
                 }
             }
             return null;
+        }
+
+        // Fill a spawning loot container from its profile
+        private void OnLootSpawn(LootContainer container)
+        {
+            if (!_data.Config.Enabled || container == null) return;
+            var profile = FindProfile(container.ShortPrefabName, container.skinID.ToString());
+            if (profile == null) return;
+            if (profile.ClearDefault) container.inventory.Clear();
+            var added = new List<string>();
+            // Chances are rolled again until MinSlots stacks are in, never past MaxSlots stacks.
+            for (int pass = 0; pass < Math.Max(1, profile.MaxSlots) && (pass == 0 || added.Count < profile.MinSlots); pass++)
+                foreach (var li in profile.Items)
+                {
+                    if (added.Count >= profile.MaxSlots) break;
+                    if (_random.NextDouble() >= li.Chance) continue;
+                    int amount = Math.Max(1, (int)(_random.Next(li.MinAmount, Math.Max(li.MinAmount, li.MaxAmount) + 1) * _data.Config.GlobalMultiplier));
+                    var item = ItemManager.CreateByName(li.ShortName, amount, li.SkinId);
+                    if (item == null) continue;
+                    if (!item.MoveToContainer(container.inventory)) { item.Remove(); break; }
+                    added.Add($"{li.ShortName} x{amount}");
+                }
+            if (_data.Config.LogSpawns)
+                Puts($"[WardenLoot] {container.ShortPrefabName} filled from '{profile.Name}': {string.Join(", ", added)}");
         }
 
         [ConsoleCommand("wardenloot.setprofiles")]
