@@ -40,6 +40,10 @@ namespace Warden.Tests
         /// <summary>The one line a console command answered.</summary>
         protected string Reply(string line) => Server.Console(line).Single();
 
+        protected static void Has(List<string> output, string fragment) => Assert.Contains(output, l => l.Contains(fragment));
+        protected static void Lacks(List<string> output, string fragment) => Assert.DoesNotContain(output, l => l.Contains(fragment));
+        protected static int Count(List<string> output, string fragment) => output.Count(l => l.Contains(fragment));
+
         protected static string Data(string root, string name) => File.ReadAllText(Path.Combine(root, "data", name + ".json"));
 
         public void Dispose()
