@@ -31,6 +31,7 @@ namespace WardenCore
             public int ActivePlaytimeWeeklySecs = 3600;
             public int AbandonAfterDays = 30, DemolishAfterAbandonDays = 7;
             public bool WarnOnLogin = true;
+            [Newtonsoft.Json.JsonProperty(ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace)]
             public List<DecayTier> Tiers = new List<DecayTier>
             {
                 new DecayTier { DaysInactive = 3,  DecayMultiplier = 1.0f, AnnounceToPlayer = true,  StateLabel = "Warning"  },

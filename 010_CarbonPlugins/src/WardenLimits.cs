@@ -485,7 +485,7 @@ namespace Carbon.Plugins
             [JsonProperty("abandon_after_days")] public int AbandonAfterDays = 30;
             [JsonProperty("demolish_after_abandon_days")] public int DemolishAfterAbandonDays = 7;
             [JsonProperty("warn_on_login")] public bool WarnOnLogin = true;
-            [JsonProperty("tiers")] public List<DecayTier> Tiers = new List<DecayTier>
+            [JsonProperty("tiers", ObjectCreationHandling = ObjectCreationHandling.Replace)] public List<DecayTier> Tiers = new List<DecayTier>
             {
                 new DecayTier { DaysInactive = 3, DecayMultiplier = 1f, AnnounceToPlayer = true, StateLabel = "Warning" },
                 new DecayTier { DaysInactive = 7, DecayMultiplier = 2f, AnnounceToPlayer = false, StateLabel = "Decaying" },

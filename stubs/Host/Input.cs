@@ -13,6 +13,12 @@ namespace StandIn
         /// <summary>Runs one line; false once the line is quit.</summary>
         public static bool Input(string line)
         {
+            try { return Run(line); }
+            catch (System.Exception e) { Server.Print($"[host] cannot run '{line}': {e.Message}"); return true; }
+        }
+
+        static bool Run(string line)
+        {
             var p = line.Trim().Split(' ');
             BasePlayer Player(int i) => Server.FindPlayer(p[i]) ?? Missing(p[i]);
             switch (p[0])
