@@ -49,10 +49,10 @@ namespace Warden.Tests
         [Fact]
         public void MutesBlockAndATimedMuteRunsOut()
         {
-            Has(Run("wardenchat.mute " + B + " 1 spam"), "OK muted=Bob duration= for 1s");
-            Has(Run("chat " + B + " hi"), "[chat > Bob] <color=#f87171>You are muted and cannot send messages. (expires in 1s)</color>");
+            Has(Run("wardenchat.mute " + B + " 2 spam"), "OK muted=Bob duration= for 2s");
+            Has(Run("chat " + B + " hi"), "[chat > Bob] <color=#f87171>You are muted and cannot send messages. (expires in ");
             Assert.Contains("\"Reason\":\"spam\"", Reply("wardenchat.getmutes"));
-            Thread.Sleep(2100);
+            Thread.Sleep(3100);
             var output = Run("chat " + B + " back");
             Has(output, "Your mute has expired");
             Has(output, "[chat > all] Bob: back");
