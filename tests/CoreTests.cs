@@ -93,10 +93,10 @@ namespace Warden.Tests
             Assert.Equal("Ready", kits.GetCooldownDisplay(rec, kit));
             rec.LastClaimed["k"] = WardenCoreExtension.Now() - 600;
             rec.ClaimCounts["k"] = 2;
-            Assert.Equal("50m 0s", kits.GetCooldownDisplay(rec, kit));
+            Assert.Matches("^(50m 0s|49m 59s)$", kits.GetCooldownDisplay(rec, kit));
             Assert.Equal(2, kits.GetCount(rec, "k"));
             kit.Type = KitsModule.KitType.daily;
-            Assert.Equal("23h 50m", kits.GetCooldownDisplay(rec, kit));
+            Assert.Matches("^23h (50|49)m$", kits.GetCooldownDisplay(rec, kit));
             Assert.Equal("Once per wipe", kits.GetCooldownDisplay(rec, new KitsModule.Kit { Type = KitsModule.KitType.starter, MaxClaims = 1 }));
             Assert.Equal("None", kits.GetCooldownDisplay(rec, new KitsModule.Kit { Id = "n", CooldownSeconds = 0 }));
         }

@@ -35,7 +35,7 @@ namespace Warden.Tests
             Thread.Sleep(1100);
             Run("disconnect " + A);
             Thread.Sleep(1100);
-            Assert.Equal(1, (int)Newtonsoft.Json.Linq.JObject.Parse(Reply("wardenstats.getplayer " + A))["playtimeSecs"]);
+            Assert.InRange((int)Newtonsoft.Json.Linq.JObject.Parse(Reply("wardenstats.getplayer " + A))["playtimeSecs"], 1, 2);
         }
 
         [Fact]

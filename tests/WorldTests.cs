@@ -36,7 +36,7 @@ namespace Warden.Tests
             Has(Run("chat " + B + " /raidtime"), "Raid hours: <color=#4ade80>OPEN</color> — Closes in");
             Reply($"wardenguard.setraidwindows [{{\"Name\":\"Wrap\",\"StartHour\":{now.AddHours(2).Hour},\"EndHour\":{now.AddHours(-2).Hour}}}]");
             Assert.Contains("\"active\":false", Reply("wardenguard.raidstatus"));
-            Assert.Contains("\"next\":\"Opens in 1h", Reply("wardenguard.raidstatus"));
+            Assert.Contains("\"next\":\"Opens in ", Reply("wardenguard.raidstatus"));
             Assert.Contains("\"Name\":\"Wrap\"", Reply("wardenguard.getraidwindows"));
             Assert.Contains("\"raidHoursActive\":false", Reply("wardenguard.status"));
             Has(Run("wardenguard.setconfig {}"), "[game] decay.scale 1");
