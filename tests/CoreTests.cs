@@ -202,10 +202,9 @@ namespace Warden.Tests
             limits.Save();
             foreach (var name in new[] { "WardenLimits_config", "WardenLimits_overrides", "WardenLimits_lastseen", "WardenLimits_abandoned" })
                 Assert.True(File.Exists(Path.Combine(Root, "data", name + ".json")), name);
-            Run("quit");
-            Start();
-            Assert.Equal(4, Core.Limits.Config.InactivityDecay.Tiers.Count);
-            Assert.True(Core.Limits.Overrides.ContainsKey(C));
+            var reread = new LimitsModule();
+            Assert.Equal(4, reread.Config.InactivityDecay.Tiers.Count);
+            Assert.True(reread.Overrides.ContainsKey(C));
         }
 
         [Fact]
@@ -280,9 +279,7 @@ namespace Warden.Tests
             Core.Snapshot.PendingBps[A] = new List<string> { "hatchet" };
             Core.Snapshot.Save();
             Assert.Contains("hatchet", Data(Root, "WardenSnapshot_pending"));
-            Run("quit");
-            Start();
-            Assert.Equal("hatchet", Core.Snapshot.PendingBps[A].Single());
+            Assert.Equal("hatchet", new SnapshotModule().PendingBps[A].Single());
 
             var zone = new SpawnModule.SpawnZone { Points = { new SpawnModule.SpawnPoint { X = 10, Y = 5, Z = 10, Yaw = 90 } } };
             Assert.Null(Core.Spawn.SelectPoint(new SpawnModule.SpawnZone()));

@@ -137,9 +137,10 @@ namespace Warden.Tests
             Assert.Equal("error: unknown item 'nothing'", Reply("wardensnapshot.givebp " + B + " nothing"));
             Assert.Equal("ok: wood has no blueprint, skipped", Reply("wardensnapshot.givebp " + B + " wood"));
             Assert.Contains("\"pending\":1", Reply("wardensnapshot.status"));
+            Restart();
             Has(Run("connect " + B + " Bob"), "1 blueprint(s) restored from pre-wipe snapshot.");
             Has(Run("inv " + B), "blueprints: hatchet");
-            Assert.Equal("ok: wiped blueprints for 2 players", Reply("wardenblueprints.wipe"));
+            Assert.Equal("ok: wiped blueprints for 1 players", Reply("wardenblueprints.wipe"));
             Has(Run("inv " + B), "blueprints: ");
             Lacks(Run("inv " + B), "hatchet");
         }

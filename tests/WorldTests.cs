@@ -152,7 +152,10 @@ namespace Warden.Tests
             Assert.Equal("{\"building_blocks\":2,\"deployables\":0,\"storage\":0,\"turrets\":0,\"vehicles\":0}", Reply("wardenlimits.getcounts " + A));
             BaseNetworkable.serverEntities.First().Kill();
             Assert.Contains("\"building_blocks\":1", Reply("wardenlimits.getcounts " + A));
+            Restart();
             Assert.Contains("\"building_blocks\":2", Reply("wardenlimits.getoverrides"));
+            Assert.Contains("\"tracked_players\":2", Reply("wardenlimits.status"));
+            Run("connect " + A + " Alice", "connect " + B + " Bob");
             Reply("wardenlimits.setconfig {\"entity_limits\":{\"solo_turrets\":2}}");
             const string Turret = " assets/prefabs/npc/autoturret/autoturret_deployed.prefab 0 0 0";
             Run("build " + B + Turret, "build " + B + Turret);

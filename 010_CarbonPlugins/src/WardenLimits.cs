@@ -64,6 +64,8 @@ namespace Carbon.Plugins
 
         private void OnServerInitialized() => RebuildCountCache();
 
+        private void Unload() { SaveOverrides(); SaveLastSeen(); SaveAbandoned(); }
+
         private void OnPlayerConnected(BasePlayer player)
         {
             RecordSeen(player.UserIDString);

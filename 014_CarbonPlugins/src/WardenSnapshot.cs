@@ -289,5 +289,7 @@ namespace Carbon.Plugins
             _pendingBps = SafeRead<Dictionary<string, List<string>>>(BP_QUEUE_FILE) ?? new();
             Puts($"[WardenSnapshot] Ready. Pending BP queues: {_pendingBps.Count}");
         }
+
+        void Unload() => SavePendingBps();
     }
 }
