@@ -42,6 +42,9 @@ namespace Warden.Tests
 
         protected static void Has(List<string> output, string fragment) => Assert.Contains(output, l => l.Contains(fragment));
         protected static void Lacks(List<string> output, string fragment) => Assert.DoesNotContain(output, l => l.Contains(fragment));
+        /// <summary>All the server printed so far; a ban fetch prints from another thread.</summary>
+        protected static List<string> Printed() { lock (Server.Output) return Server.Output.ToList(); }
+
         protected static int Count(List<string> output, string fragment) => output.Count(l => l.Contains(fragment));
 
         protected static string Data(string root, string name) => File.ReadAllText(Path.Combine(root, "data", name + ".json"));

@@ -99,7 +99,7 @@ namespace Warden.Tests
         [Fact]
         public void WithoutATokenBansAreSkippedAndPlayersLetIn()
         {
-            Assert.Contains(StandIn.Server.Output, l => l == "[WardenGuard] Network bans enabled but no LicenceToken set — skipping.");
+            Assert.Contains(Printed(), l => l == "[WardenGuard] Network bans enabled but no LicenceToken set — skipping.");
             Has(Run("connect " + A + " Alice"), "[join] Alice");
             Assert.Equal("Usage: wardenguard.isbanned <steamid>", Reply("wardenguard.isbanned"));
             Assert.Equal("{\"banned\":false}", Reply("wardenguard.isbanned " + A));
@@ -112,13 +112,13 @@ namespace Warden.Tests
             StandIn.BanServiceStandIn.Start(port);
             Reply("wardenguard.setconfig {\"AuthApiUrl\":\"http://127.0.0.1:" + port + "\",\"BanCacheRefreshMins\":1}");
             Assert.Equal("OK licence token updated — ban cache refreshing", Reply("wardenguard.setlicence TOKEN"));
-            WaitFor(() => Count(StandIn.Server.Output.ToList(), "(401) Unauthorized") >= 1);
+            WaitFor(() => Count(Printed(), "(401) Unauthorized") >= 1);
             Assert.Contains("\"hasLicenceToken\":true,\"cacheValid\":false,\"cachedBans\":0", Reply("wardenguard.bancachestatus"));
             Assert.Equal("OK refreshing — current cache has 0 bans", Reply("wardenguard.refreshbans"));
-            WaitFor(() => Count(StandIn.Server.Output.ToList(), "(401) Unauthorized") >= 2);
+            WaitFor(() => Count(Printed(), "(401) Unauthorized") >= 2);
             Run("wait 60");
-            WaitFor(() => Count(StandIn.Server.Output.ToList(), "(401) Unauthorized") >= 3);
-            Assert.Equal(3, Count(StandIn.Server.Output.ToList(), "[WardenGuard] Ban cache fetch failed: The remote server returned an error: (401) Unauthorized."));
+            WaitFor(() => Count(Printed(), "(401) Unauthorized") >= 3);
+            Assert.Equal(3, Count(Printed(), "[WardenGuard] Ban cache fetch failed: The remote server returned an error: (401) Unauthorized."));
             Has(Run("connect " + A + " Alice"), "[join] Alice");
         }
     }
