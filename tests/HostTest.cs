@@ -40,7 +40,7 @@ namespace Warden.Tests
         /// <summary>The one line a console command answered.</summary>
         protected string Reply(string line) => Server.Console(line).Single();
 
-        protected static void Has(List<string> output, string fragment) => Assert.Contains(output, l => l.Contains(fragment));
+        protected static void Has(List<string> output, string fragment) => Assert.True(output.Any(l => l.Contains(fragment)), $"no '{fragment}' in:\n" + string.Join("\n", output));
         protected static void Lacks(List<string> output, string fragment) => Assert.DoesNotContain(output, l => l.Contains(fragment));
         /// <summary>All the server printed so far; a ban fetch prints from another thread.</summary>
         protected static List<string> Printed() { lock (Server.Output) return Server.Output.ToList(); }

@@ -13,14 +13,16 @@ namespace Warden.Tests
         [Fact]
         public void KillsDeathsHeadshotsAndStreaks()
         {
-            Reply("wardenstats.setconfig {\"StreakAnnounceThreshold\":3}");
-            Run("hit " + A + " " + B + " 150 Bullet head", "respawn " + B);
+            Reply("wardenstats.setconfig {\"StreakAnnounceThreshold\":2}");
+            Lacks(Run("hit " + A + " " + B + " 150 Bullet head", "respawn " + B), "[chat > all]");
             Has(Run("hit " + A + " " + B + " 150", "respawn " + B), "[chat > all] <color=#f5a623>🏆 Alice set a new personal kill streak record: 2!</color>");
-            Run("hit " + B + " " + A + " 150", "respawn " + A);
-            for (int i = 0; i < 3; i++) Run("hit " + A + " " + B + " 150", "respawn " + B);
+            Run("hit " + A + " " + B + " 150", "respawn " + B, "hit " + B + " " + A + " 150", "respawn " + A, "hit " + A + " " + B + " 150", "respawn " + B);
+            var output = Run("hit " + A + " " + B + " 150", "respawn " + B);
+            Has(output, "[chat > all] <color=#f5a623>🔥 Alice is on a 2 kill streak!</color>");
+            Lacks(output, "record");
             var p = Reply("wardenstats.getplayer " + A);
             Assert.Contains("\"kills\":5,\"deaths\":1,\"suicides\":0,\"headShots\":1", p);
-            Assert.Contains("\"killStreak\":3,\"bestStreak\":3", p);
+            Assert.Contains("\"killStreak\":2,\"bestStreak\":3", p);
             Run("hit " + B + " " + B + " 150", "respawn " + B);
             Run("spawn assets/prefabs/npc/scientist/scientist.prefab 0 5 0 5");
             var npc = BaseNetworkable.serverEntities.OfType<NPCPlayer>().Single().net.ID.Value;
@@ -94,8 +96,12 @@ namespace Warden.Tests
             Has(Run("hit " + A + " " + B + " 150"), "[+57 XP — kill]");
             Run("chat " + A + " /skills spend xp_bonus", "chat " + A + " /skills spend xp_bonus");
             Has(Run("chat " + A + " /skills spend xp_bonus"), "No skill points available.");
+            Reply("wardenprog.setlevels [{\"Level\":2,\"XPRequired\":10,\"SkillPointsAwarded\":4}]");
+            Run("respawn " + A, "hit " + B + " " + A + " 150");
+            for (int i = 0; i < 3; i++) Run("chat " + B + " /skills spend xp_bonus");
+            Has(Run("chat " + B + " /skills spend xp_bonus"), "Scholar is already maxed.");
             Reply("wardenprog.setxp " + A + " 0");
-            Has(Run("chat " + A + " /top"), "1. Alice — Level 1");
+            Has(Run("chat " + A + " /top"), "2. Alice — Level 1 (0 XP)");
         }
 
         [Fact]

@@ -59,9 +59,11 @@ namespace Warden.Tests
             Has(Run("wardenchat.mute " + B), "has been muted permanently");
             Assert.Equal("OK unmuted=Bob", Run("wardenchat.unmute " + B).First(l => l.StartsWith("OK")));
             Assert.Equal("ERROR no mute record found", Reply("wardenchat.unmute " + B));
+            Run("chat " + C + " last words");
+            Assert.DoesNotContain("last words", Data(Root, "WardenChat"));
             Run("wait 30");
-            Assert.Contains("\"WasMuted\": true", Data(Root, "WardenChat"));
-            Assert.Contains("\"Message\":\"back\"", Reply("wardenchat.getchatlog 1"));
+            Assert.Contains("last words", Data(Root, "WardenChat"));
+            Assert.Contains("\"Message\":\"last words\"", Reply("wardenchat.getchatlog 1"));
         }
 
         [Fact]
@@ -105,6 +107,7 @@ namespace Warden.Tests
         public void PlayersInviteJoinPromoteKickAndLeave()
         {
             Run("wardenclans.create wolves WLF Wolves", "wardenclans.addmember wolves " + A + " owner");
+            Has(Run("chat " + A + " /clan info"), "<color=#fff>Wolves</color>\n  Members: 1/");
             Has(Run("chat " + B + " /clan join wolves"), "This clan is invite-only.");
             Run("chat " + A + " /clan invite Bob");
             Has(Run("chat " + B + " /clan join wolves"), "Welcome to");
@@ -171,6 +174,9 @@ namespace Warden.Tests
             Assert.Equal("OK items=3", Run(Shop).Last());
             Has(Run("chat " + A + " /shop"), "Categories: <color=#fff>Guns</color>  <color=#fff>Res</color>");
             Has(Run("chat " + A + " /shop Guns"), "<color=#fff>[ak]</color> AK");
+            Has(Run("chat " + A + " /shop Nope"), "No items in category 'Nope'.");
+            Reply("wardeneconomy.setconfig {\"ShopPageSize\":1}");
+            Has(Run("chat " + A + " /shop Res 2"), "Pg 2/2");
             Has(Run("chat " + A + " /buy ak"), "Bought 1x AK for 100");
             Has(Run("chat " + A + " /buy ak"), "You've reached the limit of 1 for this item.");
             Run("wardeneconomy.resetpurchases " + A, "wardeneconomy.setbalance " + A + " 1000");
