@@ -218,7 +218,7 @@ public class BasePlayer : BaseCombatEntity
     public ProtoBuf.PersistantPlayer PersistantPlayerInfo = new();
     public RelationshipManager.PlayerTeam Team;
 
-    public BasePlayer() { inventory = new PlayerInventory(this); blueprints = new PlayerBlueprints(this); }
+    public BasePlayer() { inventory = new PlayerInventory(); blueprints = new PlayerBlueprints(this); }
 
     public string UserIDString => userID.ToString();
     public virtual bool IsNpc => false;
@@ -251,7 +251,6 @@ public class NPCPlayer : BasePlayer { public override bool IsNpc => true; }
 public class PlayerInventory
 {
     public ItemContainer containerMain = new(24), containerBelt = new(6), containerWear = new(7);
-    public PlayerInventory(BasePlayer owner) { }
 }
 
 /// <summary>Unlocked blueprints live in the player's PersistantPlayerInfo.</summary>

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace StandIn
 {
-    public static partial class ServerInput
+    public static class ServerInput
     {
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
         static Vector3 V(string[] p, int i) => new Vector3(F(p[i]), F(p[i + 1]), F(p[i + 2]));
