@@ -101,9 +101,12 @@ public class BaseEntity : BaseNetworkable
     public ulong OwnerID;
     public ulong skinID;
 
-    /// <summary>The tool cupboard whose building holds this entity (within 30 m).</summary>
+    /// <summary>How far a tool cupboard's building reaches.</summary>
+    public const float BuildingRange = 30f;
+
+    /// <summary>The tool cupboard whose building holds this entity.</summary>
     public BuildingPrivlidge GetBuildingPrivilege() =>
-        serverEntities.OfType<BuildingPrivlidge>().Where(tc => tc != this && Vector3.Distance(tc.transform.position, transform.position) <= 30f)
+        serverEntities.OfType<BuildingPrivlidge>().Where(tc => tc != this && Vector3.Distance(tc.transform.position, transform.position) <= BuildingRange)
             .OrderBy(tc => Vector3.Distance(tc.transform.position, transform.position)).FirstOrDefault()
         ?? this as BuildingPrivlidge;
 }
@@ -132,10 +135,10 @@ public class BuildingPrivlidge : StorageContainer
     public HashSet<ulong> authorizedPlayers = new();
     public bool IsAuthed(BasePlayer player) => authorizedPlayers.Contains(player.userID);
 
-    /// <summary>The building blocks and owned entities within 30 m.</summary>
+    /// <summary>The building blocks and owned entities within BuildingRange.</summary>
     public BuildingManager.Building GetBuilding()
     {
-        var near = serverEntities.OfType<DecayEntity>().Where(e => e != this && Vector3.Distance(e.transform.position, transform.position) <= 30f).ToList();
+        var near = serverEntities.OfType<DecayEntity>().Where(e => e != this && Vector3.Distance(e.transform.position, transform.position) <= BuildingRange).ToList();
         return new BuildingManager.Building
         {
             buildingBlocks = near.OfType<BuildingBlock>().ToList(),

@@ -104,10 +104,19 @@ namespace StandIn
 
         // ── Hooks (rules 2, 3) ────────────────────────────────────
 
-        static MethodInfo Find(Plugin plugin, string name) =>
-            plugin.GetType().GetMethods(All).FirstOrDefault(m => m.GetCustomAttribute<HookMethodAttribute>()?.Name == name)
-            ?? plugin.GetType().GetMethods(All).Where(m => m.Name == name && m.GetCustomAttribute<HookMethodAttribute>() == null)
-                .OrderBy(m => m.DeclaringType == plugin.GetType() ? 0 : 1).FirstOrDefault();
+        /// <summary>A plugin type's method for a hook, looked up once: every hook call goes through here.</summary>
+        static readonly Dictionary<(Type, string), MethodInfo> _hookMethods = new();
+
+        static MethodInfo Find(Plugin plugin, string name)
+        {
+            var type = plugin.GetType();
+            if (_hookMethods.TryGetValue((type, name), out var found)) return found;
+            var methods = type.GetMethods(All);
+            return _hookMethods[(type, name)] =
+                methods.FirstOrDefault(m => m.GetCustomAttribute<HookMethodAttribute>()?.Name == name)
+                ?? methods.Where(m => m.Name == name && m.GetCustomAttribute<HookMethodAttribute>() == null)
+                    .OrderBy(m => m.DeclaringType == type ? 0 : 1).FirstOrDefault();
+        }
 
         public static object Invoke(Plugin plugin, string name, params object[] args)
         {
