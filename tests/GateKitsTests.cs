@@ -41,6 +41,15 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void ResetCooldownClearsAKitWhoseIdHasCapitals()
+        {
+            Reply("wardenkits.setkits [{\"Id\":\"Daily\",\"Name\":\"Daily\",\"CooldownSeconds\":86400,\"Items\":[{\"ShortName\":\"apple\"}]}]");
+            Has(Run("chat " + A + " /kit daily"), "claimed!");
+            Run("wardenkits.resetcooldown " + A + " daily");
+            Has(Run("chat " + A + " /kit daily"), "claimed!");
+        }
+
+        [Fact]
         public void FullInventoryDropsOrDiscardsByConfig()
         {
             for (int i = 0; i < 30; i++) Run("inventory.giveto " + A + " rifle.ak 1");

@@ -86,6 +86,16 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void AScientistGivesTheNpcRateAndGetsNoRecord()
+        {
+            Reply("wardenprog.setconfig {\"XpPerDeathPenalty\":3}");
+            Run("spawn assets/prefabs/npc/scientist/scientist.prefab 0 10 0 10");
+            var scientist = BaseNetworkable.serverEntities.OfType<NPCPlayer>().Single().net.ID.Value;
+            Has(Run("hit " + A + " " + scientist + " 150 Bullet head"), "[+25 XP — NPC kill]");
+            Assert.DoesNotContain(scientist.ToString(), Reply("wardenprog.getall"));
+        }
+
+        [Fact]
         public void SkillsAndXpBonus()
         {
             Run("hit " + A + " " + B + " 150", "respawn " + B, "hit " + A + " " + B + " 150", "respawn " + B);

@@ -47,6 +47,16 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void FilteredMessageIsDeliveredMaskedWithRanksOff()
+        {
+            Reply("wardenchat.setfilter [\"darn\",\"heck\"]");
+            var output = Run("chat " + B + " darn this heck of a day", "chat " + B + " fine day");
+            Assert.Equal(3, Count(output, "Bob</color>: <color=#cccccc>*** this *** of a day</color>"));
+            Lacks(output, "darn");
+            Has(output, "[chat > all] Bob: fine day");
+        }
+
+        [Fact]
         public void MutesBlockAndATimedMuteRunsOut()
         {
             Has(Run("wardenchat.mute " + B + " 2 spam"), "OK muted=Bob duration= for 2s");

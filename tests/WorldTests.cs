@@ -165,6 +165,18 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void PartsAreCountedUnderTheCategoryTheyAreLimitedBy()
+        {
+            Reply("wardenlimits.setconfig {\"entity_limits\":{\"enabled\":true,\"hard_block\":true,\"solo_deployables\":3,\"solo_storage\":2}}");
+            Run("connect " + A + " Alice");
+            const string Furnace = " assets/prefabs/deployable/furnace/furnace.prefab 14 0 0";
+            Run("build " + A + Furnace, "build " + A + Furnace, "build " + A + " assets/prefabs/building/door.hinged/door.hinged.wood.prefab 16 0 0");
+            Has(Run("build " + A + Furnace), "You've reached your Deployable limit (3).");
+            Has(Run("build " + A + " assets/prefabs/deployable/woodenbox/box.wooden.prefab 15 0 0"), "[spawned]");
+            Assert.Contains("\"deployables\":3,\"storage\":1", Reply("wardenlimits.getcounts " + A));
+        }
+
+        [Fact]
         public void SoftDecayHurtsAPartOverTheLimit()
         {
             Reply("wardenlimits.setoverride {\"steam_id\":\"" + A + "\",\"building_blocks\":1}");

@@ -215,10 +215,11 @@ namespace Carbon.Plugins
                 }
             }
 
-            // Apply rank prefix
-            if (_data.Config.EnableRanks && _data.Ranks.Any(r => r.Enabled))
+            // Apply rank prefix; a filtered message is sent by hand too, so that it goes out masked
+            bool ranksOn = _data.Config.EnableRanks && _data.Ranks.Any(r => r.Enabled);
+            if (ranksOn || filtered)
             {
-                var rank = GetRankForPlayer(player);
+                var rank = ranksOn ? GetRankForPlayer(player) : null;
                 // A rank with no prefix adds nothing. The trailing space only appears when a
                 // prefix exists.
                 string prefix = rank != null && !string.IsNullOrEmpty(rank.Prefix)
@@ -277,7 +278,7 @@ namespace Carbon.Plugins
             }
 
             LogEntry(sid, name, safePlainMsg, channel.ToString().ToLower(), filtered, false);
-            return null; // pass through when ranks are disabled
+            return null; // pass through when ranks are disabled and nothing was filtered
         }
 
         #endregion

@@ -229,8 +229,9 @@ namespace Carbon.Plugins
             }
             else
             {
-                // Removal uses the lowercased argument, but records are keyed by the kit's Id as
-                // written, so mixed-case ids are not cleared by this branch.
+                // Records are keyed by the kit's Id as written, so the argument is matched to it
+                // the way /kit matches kit ids.
+                kitId = _data.Kits.Find(k => k.Id.ToLower() == kitId)?.Id ?? kitId;
                 rec.LastClaimed.Remove(kitId);
                 rec.ClaimCounts.Remove(kitId);
                 Puts($"[WardenKits] Reset kit '{kitId}' cooldown for {rec.DisplayName}.");

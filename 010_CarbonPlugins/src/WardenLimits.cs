@@ -337,11 +337,9 @@ namespace Carbon.Plugins
         {
             if (e is BuildingBlock) return EntityCategory.BuildingBlock;
             if (e is AutoTurret) return EntityCategory.Turret;
-            if (e is StorageContainer) return EntityCategory.Storage;
             if (e is BaseVehicle) return EntityCategory.Vehicle;
-            var name = e.ShortPrefabName;
-            if (name.Contains("deployed") || name.Contains("placed")) return EntityCategory.Deployable;
-            return EntityCategory.None;
+            // Anything else is counted under the category that CanBuild limits its prefab by.
+            return ClassifyPrefab(e.PrefabName);
         }
 
         private bool IsExempt(BasePlayer player)

@@ -227,7 +227,7 @@ namespace Carbon.Plugins
             if (attacker == null || attacker == entity) return;
 
             // PvP kill
-            if (entity is BasePlayer victim && victim != attacker)
+            if (entity is BasePlayer victim && victim != attacker && !victim.IsNpc)
             {
                 long xp = _data.Config.XpPerKill;
                 bool hs = info.isHeadshot;
