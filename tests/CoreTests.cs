@@ -151,10 +151,10 @@ namespace Warden.Tests
         [Fact]
         public void LegacyClansBecomeClaimsAppliedToAnOfficialClan()
         {
-            Run("quit");
-            File.WriteAllText(Path.Combine(Root, "data", "WardenClans.json"),
-                "{\"Clans\":[{\"Id\":\"old\",\"Tag\":\"OLD\",\"Name\":\"Old\",\"OwnerSteamId\":\"" + A + "\",\"BankBalance\":25,\"Members\":[{\"SteamId\":\"" + A + "\"}]}]}");
+            Run("wardenclans.create old OLD Old", "wardenclans.addmember old " + A + " owner", "wardenclans.setbank old 25", "quit");
+            File.Delete(Path.Combine(Root, "data", "WardenCore_Clans.json"));
             Start();
+            Assert.Contains("\"Id\":\"old\"", Reply("wardenclans.getall"));
             var clans = Core.Clans;
             Assert.True(clans.Data.Migrated);
             Assert.Empty(clans.Data.Clans);

@@ -114,6 +114,17 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void ClansMembersBankAndConfigSurviveARestart()
+        {
+            Run("wardenclans.create wolves WLF The Wolf Pack", "wardenclans.addmember wolves " + A + " owner", "wardenclans.setbank wolves 40");
+            Reply("wardenclans.setconfig {\"EnableClanChat\":false,\"MaxMembers\":20}");
+            Restart();
+            Assert.Contains("\"OwnerSteamId\":\"" + A + "\",\"members\":1", Reply("wardenclans.getall"));
+            Assert.Contains("\"BankBalance\":40.0", Reply("wardenclans.getclan wolves"));
+            Assert.Contains("\"EnableClanChat\":false", Reply("wardenclans.status"));
+        }
+
+        [Fact]
         public void PlayersInviteJoinPromoteKickAndLeave()
         {
             Run("wardenclans.create wolves WLF Wolves", "wardenclans.addmember wolves " + A + " owner");
@@ -145,7 +156,7 @@ namespace Warden.Tests
             Assert.Contains("\"BalanceAfter\":70.0", Reply("wardeneconomy.gettransactions 1 " + A));
             Run("disconnect " + B);
             var output = Run("chat " + A + " /c secret plan");
-            Has(output, "[chat > Alice] <color=#f5a623>[WLF]</color> <color=#e879f9>★ Alice</color>: secret plan");
+            Has(output, "[chat > Alice] <color=#f5a623>[WLF]</color> <color=#60a5fa>★ Alice</color>: secret plan");
             Lacks(output, "[chat > Bob]");
             Lacks(output, "[chat > Carol]");
             Run("connect " + B + " Bobby");

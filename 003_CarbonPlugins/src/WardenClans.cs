@@ -249,6 +249,7 @@ namespace Carbon.Plugins
             // connect.
             var name = BasePlayer.activePlayerList.FirstOrDefault(p => p.UserIDString == sid)?.displayName ?? sid;
             clan.Members.Add(new ClanMember { SteamId = sid, DisplayName = name, Role = role, JoinedAt = Now() });
+            if (role == "owner") clan.OwnerSteamId = sid;
             _memberIndex[sid] = clan.Id;
             SaveData();
             NotifyClan(clan, $"<color=#4ade80>{name}</color> has joined the clan.");
@@ -283,6 +284,7 @@ namespace Carbon.Plugins
             var member = clan.Members.FirstOrDefault(m => m.SteamId == arg.Args[1]);
             if (member == null) { arg.ReplyWith("ERROR member not found"); return; }
             member.Role = arg.Args[2].ToLower();
+            if (member.Role == "owner") clan.OwnerSteamId = member.SteamId;
             SaveData();
             arg.ReplyWith("OK " + member.SteamId + " role=" + member.Role);
         }
@@ -601,7 +603,7 @@ namespace Carbon.Plugins
             target.Role = target.Role == "member" ? "officer" : "owner";
             // The promoter was checked as a member of this clan above, so First finds a match
             // here.
-            if (target.Role == "owner") { clan.Members.First(m => m.SteamId == sid).Role = "officer"; } // swap
+            if (target.Role == "owner") { clan.Members.First(m => m.SteamId == sid).Role = "officer"; clan.OwnerSteamId = target.SteamId; } // swap
             SaveData();
             NotifyClan(clan, $"{target.DisplayName} is now a <color=#f5a623>{target.Role}</color>.");
         }

@@ -60,13 +60,18 @@ namespace WardenCore
 
         public ClansModule() { Load(); }
 
+        /// <summary>WardenCore's own clans state; the plugin's WardenClans file is only the migration's source.</summary>
+        private const string DATA_FILE = "WardenCore_Clans";
+
         public void Load()
         {
-            _data = WardenCoreExtension.SafeRead<ClansData>("WardenClans") ?? new ClansData();
+            // With no state of its own yet, the legacy rosters are read from the plugin's file, once.
+            _data = WardenCoreExtension.SafeRead<ClansData>(DATA_FILE)
+                ?? new ClansData { Clans = WardenCoreExtension.SafeRead<ClansData>("WardenClans")?.Clans ?? new List<Clan>() };
             MigrateLegacyStore();
         }
 
-        public void Save() => WardenCoreExtension.SafeWrite("WardenClans", _data);
+        public void Save() => WardenCoreExtension.SafeWrite(DATA_FILE, _data);
 
         private void MigrateLegacyStore()
         {
@@ -93,8 +98,8 @@ namespace WardenCore
                 if (c.BankBalance > 0)
                     _data.Extras.Add(new ClanExtra { Id = "", LegacyTag = c.Tag, BankBalance = c.BankBalance });
             }
-            // Legacy rosters are cleared after the claims are built, so claims and extras become
-            // the only record of them.
+            // Legacy rosters are cleared from WardenCore's own state after the claims are built;
+            // the plugin's file keeps them.
             _data.Clans.Clear();
             _data.Migrated = true;
             Save();
