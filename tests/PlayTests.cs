@@ -171,6 +171,18 @@ namespace Warden.Tests
             Assert.Contains("\"Tag\": \"ABC\"", Data(Root, "WardenClans"));
             Assert.Contains("\"vip\": 123", Data(Root, "WardenKits"));
         }
+
+        [Fact]
+        public void StatsRestoredThroughUnloadAndLoadKeepEverythingElse()
+        {
+            Run("connect " + B + " Bob", "hit " + A + " " + B + " 150", "wardenstats.setconfig {\"AnnounceKillStreak\":false}");
+            Assert.Equal("Unloaded plugin WardenStats", Reply("oxide.unload WardenStats"));
+            Run("wardensnapshot.setstats " + B + " {\"kills\":7,\"deaths\":2}", "oxide.load WardenStats");
+            Restart();
+            Assert.Contains("\"kills\":7,\"deaths\":2", Reply("wardenstats.getplayer " + B));
+            Assert.Contains("\"displayName\":\"Alice\",\"kills\":1,\"deaths\":0,\"suicides\":0,\"headShots\":0,\"kdr\":1.0,\"killStreak\":1,\"bestStreak\":1", Reply("wardenstats.getplayer " + A));
+            Assert.Contains("\"announceKillStreak\":false", Reply("wardenstats.status"));
+        }
     }
 
     public class SpawnTests : HostTest

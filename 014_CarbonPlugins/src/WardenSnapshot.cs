@@ -37,18 +37,20 @@ namespace Carbon.Plugins
         }
 
         // ─ Data class mirrors (for deserialising Oxide data files) ─────────────
-        class StatsData    { public Dictionary<string, PlayerStatRecord>    Players = new(); }
-        class PlayerStatRecord { public int Kills, Deaths, Suicides, Headshots, KillStreak; }
+        // Fields a mirror does not name are kept in Rest, so writing it back loses none of them.
+        class Mirror { [JsonExtensionData] public Dictionary<string, object> Rest = new(); }
+        class StatsData : Mirror { public Dictionary<string, PlayerStatRecord>    Players = new(); }
+        class PlayerStatRecord : Mirror { public int Kills, Deaths, Suicides, Headshots, KillStreak; }
 
-        class KitsData     { public Dictionary<string, PlayerKitRecord>     Players = new(); }
-        class PlayerKitRecord { public Dictionary<string, long> LastClaimed = new(); public Dictionary<string, int> ClaimCounts = new(); }
+        class KitsData : Mirror { public Dictionary<string, PlayerKitRecord>     Players = new(); }
+        class PlayerKitRecord : Mirror { public Dictionary<string, long> LastClaimed = new(); public Dictionary<string, int> ClaimCounts = new(); }
 
         class EconomyData  { public Dictionary<string, PlayerWallet>        Wallets = new(); }
         class PlayerWallet { public double Balance; }
 
-        class ClansData    { public List<Clan> Clans = new(); }
-        class Clan         { public string Id = "", Tag = ""; public List<ClanMember> Members = new(); }
-        class ClanMember   { public string SteamId = "", DisplayName = "", Role = "member"; }
+        class ClansData : Mirror { public List<Clan> Clans = new(); }
+        class Clan : Mirror { public string Id = "", Tag = ""; public List<ClanMember> Members = new(); }
+        class ClanMember : Mirror { public string SteamId = "", DisplayName = "", Role = "member"; }
 
         // ─ Export ──────────────────────────────────────────────────────────────
         [ConsoleCommand("wardensnapshot.export")]

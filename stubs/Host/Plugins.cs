@@ -42,8 +42,12 @@ namespace Carbon.Components
     /// <summary>The plugin's timers, on the server's own clock.</summary>
     public class Timers
     {
-        public Oxide.Plugins.Timer Once(float seconds, Action callback) => Server.AddTimer(seconds, callback, false);
-        public Oxide.Plugins.Timer Every(float seconds, Action callback) => Server.AddTimer(seconds, callback, true);
+        readonly List<Oxide.Plugins.Timer> _started = new();
+        public Oxide.Plugins.Timer Once(float seconds, Action callback) => Start(Server.AddTimer(seconds, callback, false));
+        public Oxide.Plugins.Timer Every(float seconds, Action callback) => Start(Server.AddTimer(seconds, callback, true));
+        Oxide.Plugins.Timer Start(Oxide.Plugins.Timer t) { _started.RemoveAll(x => x.Destroyed); _started.Add(t); return t; }
+        /// <summary>On unload the host stops the plugin's timers.</summary>
+        internal void DestroyAll() => _started.ForEach(t => t.Destroy());
     }
 }
 

@@ -57,8 +57,11 @@ namespace StandIn
 
         // ── Loading (rule 1) ──────────────────────────────────────
 
+        static Assembly _assembly;
+
         public static void Load(Assembly assembly)
         {
+            _assembly = assembly;
             var types = assembly.GetTypes().Where(t => !t.IsAbstract).ToList();
             foreach (var t in types.Where(t => typeof(API.Assembly.ICarbonExtension).IsAssignableFrom(t)))
             {
@@ -67,33 +70,79 @@ namespace StandIn
                 ext.OnLoaded(EventArgs.Empty);
                 Extensions.Add(ext);
             }
-            foreach (var t in types.Where(t => typeof(Carbon.Plugins.CarbonPlugin).IsAssignableFrom(t)))
-            {
-                var plugin = (Plugin)Activator.CreateInstance(t);
-                plugin.Name = t.GetCustomAttribute<InfoAttribute>()?.Title ?? t.Name;
-                Plugins.Add(plugin);
-            }
-            foreach (var plugin in Plugins)
-            {
-                foreach (var f in plugin.GetType().GetFields(All).Where(f => f.GetCustomAttribute<PluginReferenceAttribute>() != null))
-                    f.SetValue(plugin, Plugins.FirstOrDefault(p => p.Name == f.Name));
-                typeof(Plugin).GetProperty("Config", All).SetValue(plugin, new Oxide.Core.Configuration.DynamicConfigFile(Path.Combine(Root, "config", plugin.Name + ".json")));
-                foreach (var m in plugin.GetType().GetMethods(All))
-                {
-                    var cc = m.GetCustomAttribute<ConsoleCommandAttribute>();
-                    if (cc != null) _consoleCommands[cc.Command] = (plugin, m);
-                    var chat = m.GetCustomAttribute<ChatCommandAttribute>();
-                    if (chat != null)
-                    {
-                        if (!_chatCommands.TryGetValue(chat.Command, out var list)) _chatCommands[chat.Command] = list = new();
-                        list.Add((plugin, m));
-                    }
-                }
-                Invoke(plugin, "LoadConfig");
-                Invoke(plugin, "Init");
-            }
+            Plugins.AddRange(PluginTypes().Select(Create));
+            foreach (var plugin in Plugins) Start(plugin);
             foreach (var plugin in Plugins) Invoke(plugin, "OnServerInitialized");
             RunNextFrames();
+        }
+
+        static IEnumerable<Type> PluginTypes() => _assembly.GetTypes().Where(t => !t.IsAbstract && typeof(Carbon.Plugins.CarbonPlugin).IsAssignableFrom(t));
+        static string NameOf(Type type) => type.GetCustomAttribute<InfoAttribute>()?.Title ?? type.Name;
+
+        static Plugin Create(Type type)
+        {
+            var plugin = (Plugin)Activator.CreateInstance(type);
+            plugin.Name = NameOf(type);
+            return plugin;
+        }
+
+        static IEnumerable<FieldInfo> References(Plugin plugin) =>
+            plugin.GetType().GetFields(All).Where(f => f.GetCustomAttribute<PluginReferenceAttribute>() != null);
+
+        /// <summary>One plugin, as at start: its references, config, commands, then LoadConfig and Init.</summary>
+        static void Start(Plugin plugin)
+        {
+            foreach (var f in References(plugin))
+                f.SetValue(plugin, Plugins.FirstOrDefault(p => p.Name == f.Name));
+            typeof(Plugin).GetProperty("Config", All).SetValue(plugin, new Oxide.Core.Configuration.DynamicConfigFile(Path.Combine(Root, "config", plugin.Name + ".json")));
+            foreach (var m in plugin.GetType().GetMethods(All))
+            {
+                var cc = m.GetCustomAttribute<ConsoleCommandAttribute>();
+                if (cc != null) _consoleCommands[cc.Command] = (plugin, m);
+                var chat = m.GetCustomAttribute<ChatCommandAttribute>();
+                if (chat != null)
+                {
+                    if (!_chatCommands.TryGetValue(chat.Command, out var list)) _chatCommands[chat.Command] = list = new();
+                    list.Add((plugin, m));
+                }
+            }
+            Invoke(plugin, "LoadConfig");
+            Invoke(plugin, "Init");
+        }
+
+        /// <summary>oxide.load: a new instance, loaded as at start; other plugins' references point at it.</summary>
+        static string LoadPlugin(string name)
+        {
+            if (Plugins.Any(p => p.Name == name)) return $"Plugin {name} is already loaded";
+            var type = PluginTypes().FirstOrDefault(t => NameOf(t) == name);
+            if (type == null) return $"Plugin {name} not found";
+            var plugin = Create(type);
+            Plugins.Add(plugin);
+            Start(plugin);
+            Invoke(plugin, "OnServerInitialized");
+            SetReferences(name, plugin);
+            return $"Loaded plugin {name}";
+        }
+
+        /// <summary>oxide.unload: Unload, then its commands, hooks, timers and references are gone.</summary>
+        static string UnloadPlugin(string name)
+        {
+            var plugin = Plugins.FirstOrDefault(p => p.Name == name);
+            if (plugin == null) return $"Plugin {name} is not loaded";
+            Invoke(plugin, "Unload");
+            Plugins.Remove(plugin);
+            ((Carbon.Components.Timers)typeof(Plugin).GetField("timer", All).GetValue(plugin)).DestroyAll();
+            foreach (var key in _consoleCommands.Where(c => c.Value.plugin == plugin).Select(c => c.Key).ToList()) _consoleCommands.Remove(key);
+            foreach (var list in _chatCommands.Values) list.RemoveAll(c => c.plugin == plugin);
+            foreach (var key in _chatCommands.Where(c => c.Value.Count == 0).Select(c => c.Key).ToList()) _chatCommands.Remove(key);
+            SetReferences(name, null);
+            return $"Unloaded plugin {name}";
+        }
+
+        static void SetReferences(string name, Plugin value)
+        {
+            foreach (var plugin in Plugins)
+                foreach (var f in References(plugin).Where(f => f.Name == name)) f.SetValue(plugin, value);
         }
 
         public static void Quit()
@@ -211,6 +260,12 @@ namespace StandIn
                 case "oxide.usergroup" when p.Length == 4:
                     if (p[1] == "add") _permission.AddUserGroup(p[2], p[3]); else _permission.RemoveUserGroup(p[2], p[3]);
                     arg.ReplyWith($"User {p[2]} {(p[1] == "add" ? "added to" : "removed from")} group {p[3]}");
+                    return true;
+                case "oxide.load" when p.Length == 2:
+                    arg.ReplyWith(LoadPlugin(p[1]));
+                    return true;
+                case "oxide.unload" when p.Length == 2:
+                    arg.ReplyWith(UnloadPlugin(p[1]));
                     return true;
                 case "inventory.giveto" when p.Length == 4:
                     var player = FindPlayer(p[1]);
