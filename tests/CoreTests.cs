@@ -162,7 +162,7 @@ namespace Warden.Tests
             Assert.Equal(("OLD", 25.0, A), (claim.Tag, claim.BankBalance, claim.MemberSteamIds.Single()));
             Assert.Null(clans.ClaimForOwner(B));
             clans.ApplyClaim(claim, "7");
-            Assert.Equal(50, clans.GetBank("7"));
+            Assert.Equal(25, clans.GetBank("7"));
             Assert.Empty(clans.Data.PendingClaims);
         }
 

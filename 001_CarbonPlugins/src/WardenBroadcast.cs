@@ -12,6 +12,7 @@ namespace Carbon.Plugins
     public class WardenBroadcast : CarbonPlugin
     {
         private BroadcastData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Oxide.Plugins.Timer _tick;
 
         // Per-message tracking
@@ -53,14 +54,11 @@ namespace Carbon.Plugins
             var hour   = now.Hour;
             var minute = now.Minute;
 
-            // Prune scheduled triggers from other minutes once the set grows large
+            // Prune scheduled triggers from other minutes
             var minKey = $"{dow}:{hour}:{minute}";
-            // Keys start with "dow:hour:minute", so pruning keeps only the current minute's keys.
-            // Below 201 entries nothing is removed, and a stale key is harmless because the same
-            // minute on the same weekday comes back only a week later. Any prune before then
-            // clears it.
-            if (_firedScheduled.Count > 200)
-                _firedScheduled.RemoveWhere(k => !k.StartsWith(minKey));
+            // Keys start with "dow:hour:minute", so pruning keeps only the current minute's keys,
+            // and the same minute on the same weekday a week later fires again.
+            _firedScheduled.RemoveWhere(k => !k.StartsWith(minKey));
 
             foreach (var msg in _data.Messages.Where(m => m.Enabled))
             {
@@ -90,7 +88,8 @@ namespace Carbon.Plugins
                 }
 
                 // Scheduled mode
-                if (!shouldFire && (msg.Mode == "scheduled" || msg.Mode == "both"))
+                // Also when the interval fired this minute, so the key stops a second send.
+                if (msg.Mode == "scheduled" || msg.Mode == "both")
                 {
                     // With a 30-second tick, each minute is seen by about two ticks. The key below
                     // stops a second send in the same minute. Hour -1 turns scheduling off.
@@ -199,11 +198,12 @@ namespace Carbon.Plugins
         private void LoadData()
         {
             try { _data = Interface.Oxide.DataFileSystem.ReadObject<BroadcastData>("WardenBroadcast") ?? new BroadcastData(); }
-            catch { _data = new BroadcastData(); }
+            catch (Exception ex) { PrintError($"[WardenBroadcast] LoadData — {ex.Message}"); _data = new BroadcastData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject("WardenBroadcast", _data); }
             catch (Exception ex) { PrintError($"[WardenBroadcast] SaveData — {ex.Message}"); }
         }

@@ -91,6 +91,7 @@ namespace Carbon.Plugins
         }
 
         private ChatData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         [PluginReference] private Plugin WardenEconomy;
         [PluginReference] private Plugin WardenClans;
@@ -266,8 +267,10 @@ namespace Carbon.Plugins
                 else
                 {
                     // For any channel other than global or team, nothing is sent by hand.
-                    // Returning null lets the server deliver the message itself.
+                    // Returning null lets the server deliver the message itself; a filtered one
+                    // can't go out masked there, so it is stopped.
                     LogEntry(sid, name, safePlainMsg, channel.ToString().ToLower(), filtered, false);
+                    if (filtered) { SendReply(player, "<color=#f87171>Your message contains blocked words and was not sent.</color>"); return true; }
                     return null; // let server handle unknown channels
                 }
 
@@ -614,11 +617,12 @@ namespace Carbon.Plugins
         private void LoadData()
         {
             try { _data = Oxide.Core.Interface.Oxide.DataFileSystem.ReadObject<ChatData>("WardenChat") ?? new ChatData(); }
-            catch (Exception ex) { PrintError($"[WardenChat] LoadData — {ex.Message}"); _data = new ChatData(); }
+            catch (Exception ex) { PrintError($"[WardenChat] LoadData — {ex.Message}"); _data = new ChatData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Oxide.Core.Interface.Oxide.DataFileSystem.WriteObject("WardenChat", _data); }
             catch (Exception ex) { PrintError($"[WardenChat] SaveData — {ex.Message}"); }
         }

@@ -76,6 +76,7 @@ namespace Carbon.Plugins
         #endregion
 
         private ClansData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         [PluginReference] private Plugin WardenEconomy;
         [PluginReference] private Plugin WardenChat;
@@ -459,8 +460,8 @@ namespace Carbon.Plugins
         {
             if (!_data.Config.EnableClanBank) { SendReply(player, "<color=#f87171>[Clans]</color> Clan bank is disabled."); return; }
             if (WardenEconomy == null) { SendReply(player, "<color=#f87171>[Clans]</color> Economy not available."); return; }
-            // Zero, negative and unparsable amounts are rejected before any economy call is made.
-            if (!double.TryParse(amtStr, out var amt) || amt <= 0) { SendReply(player, "Invalid amount."); return; }
+            // Zero, negative, NaN and unparsable amounts are rejected before any economy call is made.
+            if (!double.TryParse(amtStr, out var amt) || double.IsNaN(amt) || amt <= 0) { SendReply(player, "Invalid amount."); return; }
             var sid = player.UserIDString;
             if (!_memberIndex.TryGetValue(sid, out var clanId)) { SendReply(player, "<color=#f87171>[Clans]</color> You are not in a clan."); return; }
             var clan = GetClan(clanId);
@@ -480,7 +481,7 @@ namespace Carbon.Plugins
         {
             if (!_data.Config.EnableClanBank) { SendReply(player, "<color=#f87171>[Clans]</color> Clan bank is disabled."); return; }
             if (WardenEconomy == null) { SendReply(player, "<color=#f87171>[Clans]</color> Economy not available."); return; }
-            if (!double.TryParse(amtStr, out var amt) || amt <= 0) { SendReply(player, "Invalid amount."); return; }
+            if (!double.TryParse(amtStr, out var amt) || double.IsNaN(amt) || amt <= 0) { SendReply(player, "Invalid amount."); return; }
             var sid = player.UserIDString;
             if (!_memberIndex.TryGetValue(sid, out var clanId)) { SendReply(player, "<color=#f87171>[Clans]</color> You are not in a clan."); return; }
             var clan = GetClan(clanId);
@@ -651,8 +652,8 @@ namespace Carbon.Plugins
         /// <summary>
         /// A missing file or read error gives empty data rather than stopping the load.
         /// </summary>
-        private void LoadData() { try { _data = Interface.Oxide.DataFileSystem.ReadObject<ClansData>("WardenClans") ?? new ClansData(); } catch (Exception ex) { PrintError("[WardenClans] LoadData — " + ex.Message); _data = new ClansData(); } }
-        private void SaveData() { try { Interface.Oxide.DataFileSystem.WriteObject("WardenClans", _data); } catch (Exception ex) { PrintError("[WardenClans] SaveData — " + ex.Message); } }
+        private void LoadData() { try { _data = Interface.Oxide.DataFileSystem.ReadObject<ClansData>("WardenClans") ?? new ClansData(); } catch (Exception ex) { PrintError("[WardenClans] LoadData — " + ex.Message); _data = new ClansData(); _dataUnreadable = true; } }
+        private void SaveData() { if (_dataUnreadable) return; try { Interface.Oxide.DataFileSystem.WriteObject("WardenClans", _data); } catch (Exception ex) { PrintError("[WardenClans] SaveData — " + ex.Message); } }
 
         #endregion
     }

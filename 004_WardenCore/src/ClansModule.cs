@@ -196,14 +196,15 @@ namespace WardenCore
 
         /// <summary>
         /// Bind runs first so an unbound legacy extra with the same tag becomes this clan's row.
-        /// The claim's balance is then added to that row.
+        /// That row already holds the legacy balance; with none, the claim's balance is added.
         /// </summary>
         public void ApplyClaim(PendingClaim claim, string officialId)
         {
             if (claim == null || string.IsNullOrEmpty(officialId)) return;
+            bool legacy = _data.Extras.Any(x => string.Equals(x.LegacyTag, claim.Tag, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(x.Id));
             BindExtraByTag(officialId, claim.Tag);
             var e = Extra(officialId, true);
-            e.BankBalance += claim.BankBalance;
+            if (!legacy) e.BankBalance += claim.BankBalance;
             e.LegacyTag = claim.Tag;
             _data.PendingClaims.Remove(claim);
             Save();

@@ -87,9 +87,8 @@ namespace WardenCore
                             Announce($"A supply drop signal has been triggered!");
                         break;
 
-                    // Runs the same command as the heli case; only the announcement text differs.
                     case "chinook":
-                        ConsoleSystem.Run(ConsoleSystem.Option.Server, "heli.call");
+                        ConsoleSystem.Run(ConsoleSystem.Option.Server, "event.run chinook");
                         success = true;
                         if (customMsg == null && _data.Config.AnnounceEvents)
                             Announce($"CH47 Chinook is en route to a locked crate!");

@@ -42,6 +42,7 @@ namespace WardenCore
         {
             // Assigned first so every module constructor that runs below can already see Instance.
             Instance = this;
+            Unreadable.Clear();
 
             // Each constructor loads its own data file, so a missing or unreadable file leaves
             // that module with fresh empty data instead of failing the load.
@@ -148,17 +149,22 @@ namespace WardenCore
         // ----------------------------------------------------------
         public static T SafeRead<T>(string filename) where T : class
         {
-            // Any read error, including a corrupt file, is swallowed and comes back as null;
-            // callers fall back to new defaults, which overwrite the file on the next save.
+            // A read error, such as a corrupt file, is logged and comes back as null; callers fall
+            // back to new defaults, and SafeWrite leaves that file as it is.
             try
             {
                 return Interface.Oxide.DataFileSystem.ReadObject<T>(filename);
             }
-            catch
+            catch (Exception e)
             {
+                Carbon.Logger.Error($"[WardenCore] LoadData({filename}) — {e.Message}; the file will not be overwritten", null);
+                Unreadable.Add(filename);
                 return null;
             }
         }
+
+        /// <summary>Files that failed to read at load; they are never written over.</summary>
+        private static readonly System.Collections.Generic.HashSet<string> Unreadable = new();
 
         /// <summary>
         /// Failures are logged and not rethrown, so one bad write at unload doesn't stop the other
@@ -166,6 +172,7 @@ namespace WardenCore
         /// </summary>
         public static void SafeWrite(string filename, object data)
         {
+            if (Unreadable.Contains(filename)) return;
             try
             {
                 Interface.Oxide.DataFileSystem.WriteObject<object>(filename, data, false);

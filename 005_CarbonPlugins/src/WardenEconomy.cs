@@ -15,6 +15,7 @@ namespace Carbon.Plugins
     public class WardenEconomy : CarbonPlugin
     {
         private EconomyData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Timer       _rewardTimer;
 
         // ── Data Model ───────────────────────────────────────────────────────
@@ -137,9 +138,9 @@ namespace Carbon.Plugins
             if (arg.Args == null || arg.Args.Length < 2) { arg.ReplyWith("Usage: wardeneconomy.setbalance <steamid> <amount>"); return; }
             if (!double.TryParse(arg.Args[1], out double newBal)) { arg.ReplyWith("ERROR invalid amount"); return; }
             string steamId = arg.Args[0];
-            // Using the id as the name makes a placeholder wallet for an unknown id; it takes the
-            // real name when that player next runs EnsureWallet.
-            EnsureWallet(steamId, steamId);
+            // With no name, an unknown id gets a placeholder wallet named by the id; it takes the
+            // real name when that player next runs EnsureWallet. A known wallet keeps its name.
+            EnsureWallet(steamId, null);
             var w = _data.Wallets[steamId];
             double prev = w.Balance;
             // The new balance is clamped to 0..MaxBalance; e.g. -50 becomes 0 and 2,000,000
@@ -160,7 +161,7 @@ namespace Carbon.Plugins
             if (arg.Args == null || arg.Args.Length < 2) { arg.ReplyWith("Usage: wardeneconomy.addbalance <steamid> <amount>"); return; }
             if (!double.TryParse(arg.Args[1], out double delta)) { arg.ReplyWith("ERROR invalid amount"); return; }
             string steamId = arg.Args[0];
-            EnsureWallet(steamId, steamId);
+            EnsureWallet(steamId, null);
             var w = _data.Wallets[steamId];
             double prev = w.Balance;
             // The same clamp applies after adding, so the log records the applied change; e.g. 30
@@ -292,7 +293,7 @@ namespace Carbon.Plugins
                 return;
             }
             string sid = arg.Args[0];
-            EnsureWallet(sid, sid);
+            EnsureWallet(sid, null);
             var wallet = _data.Wallets[sid];
             wallet.Balance = _data.Config.StartingBalance;
             wallet.LifetimeEarned = _data.Config.StartingBalance;
@@ -554,7 +555,7 @@ namespace Carbon.Plugins
             var senderWallet = _data.Wallets[player.UserIDString];
             if (senderWallet.Balance < amount) { SendReply(player, $"<color=#f87171>Insufficient funds. You have {senderWallet.Balance:F0} {_data.Config.CurrencySymbol}.</color>"); return; }
 
-            string targetDisplayName = targetPlayer?.displayName ?? targetSteam;
+            string targetDisplayName = targetPlayer?.displayName;
             // The receiver's wallet is created only after funds are confirmed, so a failed
             // transfer adds no wallet.
             EnsureWallet(targetSteam, targetDisplayName);
@@ -732,6 +733,7 @@ namespace Carbon.Plugins
             {
                 PrintError($"[WardenEconomy] LoadData exception — {ex.Message}");
                 _data = new EconomyData();
+                _dataUnreadable = true;
             }
         }
 
@@ -739,6 +741,7 @@ namespace Carbon.Plugins
         {
             // Save errors are logged and swallowed so a failed write does not break the command
             // that caused it.
+            if (_dataUnreadable) return;
             try   { Interface.Oxide.DataFileSystem.WriteObject("WardenEconomy", _data); }
             catch (Exception ex) { PrintError($"[WardenEconomy] SaveData exception — {ex.Message}"); }
         }

@@ -19,6 +19,7 @@ namespace Carbon.Plugins
         // ---------------------------------------------------------------------------
 
         private EventsData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Oxide.Plugins.Timer _scheduleTimer;
 
         private void Init()
@@ -84,12 +85,10 @@ namespace Carbon.Plugins
                 string announce = se.Announce ? (string.IsNullOrEmpty(se.AnnounceMsg) ? null : se.AnnounceMsg) : "";
                 TriggerEvent(se.EventType, "schedule:" + se.Id, announce);
             }
-            if (_firedThisMinute.Count > 100)
-            {
-                // Pruning keeps only the current minute's keys, e.g. "3:18:0" and
-                // "3:18:0:ab12cd34", so events due this minute cannot fire twice after a prune.
-                _firedThisMinute.RemoveWhere(k => k != key && !k.StartsWith(key));
-            }
+            // Pruning keeps only the current minute's keys, e.g. "3:18:0" and "3:18:0:ab12cd34",
+            // so events due this minute cannot fire twice, and the same minute a week later fires
+            // again.
+            _firedThisMinute.RemoveWhere(k => k != key && !k.StartsWith(key));
         }
 
         private bool TriggerEvent(string eventType, string triggeredBy, string customMsg = null)
@@ -358,11 +357,12 @@ namespace Carbon.Plugins
         private void LoadData()
         {
             try { _data = Interface.Oxide.DataFileSystem.ReadObject<EventsData>("WardenEvents") ?? new EventsData(); }
-            catch (Exception e) { PrintError($"[WardenEvents] LoadData — {e.Message}"); _data = new EventsData(); }
+            catch (Exception e) { PrintError($"[WardenEvents] LoadData — {e.Message}"); _data = new EventsData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject("WardenEvents", _data); }
             catch (Exception e) { PrintError($"[WardenEvents] SaveData — {e.Message}"); }
         }

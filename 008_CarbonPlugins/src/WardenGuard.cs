@@ -111,6 +111,7 @@ namespace Carbon.Plugins
         // =======================================================================
 
         private GuardData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         // =======================================================================
         //  LIFECYCLE
@@ -593,11 +594,11 @@ namespace Carbon.Plugins
 
             foreach (var window in _data.RaidWindows.Where(w => w.Enabled))
             {
-                // The day test uses today's weekday even for a wrapping window, so the
-                // after-midnight part is judged against the next day's number.
-                if (window.DayOfWeek != -1 && window.DayOfWeek != day) continue;
                 int start = window.StartHour * 60 + window.StartMinute;
                 int end   = window.EndHour   * 60 + window.EndMinute;
+                // The after-midnight part of a wrapping window belongs to the day it started on.
+                int windowDay = end < start && minutes < end ? (day + 6) % 7 : day;
+                if (window.DayOfWeek != -1 && window.DayOfWeek != windowDay) continue;
                 // A window whose end is earlier than its start wraps past midnight. For 22:00 to
                 // 02:00, start is 1320 and end is 120, so 23:30 (1410) and 01:00 (60) are both
                 // open.
@@ -680,6 +681,7 @@ namespace Carbon.Plugins
                         if (e.Error != null)
                         {
                             PrintWarning($"[WardenGuard] Ban cache fetch failed: {e.Error.Message}");
+                            _cacheValid = false;
                             return;
                         }
 
@@ -743,11 +745,13 @@ namespace Carbon.Plugins
             {
                 PrintError($"[WardenGuard] LoadData — {ex.Message}");
                 _data = new GuardData();
+                _dataUnreadable = true;
             }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try
             {
                 Interface.Oxide.DataFileSystem.WriteObject("WardenGuard", _data);

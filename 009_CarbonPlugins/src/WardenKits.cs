@@ -74,6 +74,7 @@ namespace Carbon.Plugins
         }
 
         private KitsData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         // ------------------------------------------------------------------ lifecycle
 
@@ -93,9 +94,10 @@ namespace Carbon.Plugins
             catch (Exception ex)
             {
                 PrintError($"[WardenKits] FATAL: LoadData failed — {ex.Message}");
-                // Starting with empty data keeps the commands working, but the next save
-                // overwrites the stored file with it.
+                // Starting with empty data keeps the commands working; it is not saved over the
+                // stored file.
                 _data = new KitsData();
+                _dataUnreadable = true;
             }
 
             RegisterKitPermissions();
@@ -631,9 +633,8 @@ namespace Carbon.Plugins
 
         private string GetCooldownDisplay(PlayerKitRecord rec, Kit kit)
         {
-            // Starter kits never report a cooldown here, even though CanClaim still applies
-            // CooldownSeconds to them.
-            if (kit.Type == KitType.starter) return kit.MaxClaims == 1 ? "Once per wipe" : "Limited";
+            // Starter kits report their claim rule unless CanClaim's CooldownSeconds is still running.
+            if (kit.Type == KitType.starter && Now() - GetLast(rec, kit.Id) >= kit.CooldownSeconds) return kit.MaxClaims == 1 ? "Once per wipe" : "Limited";
             int cooldown = kit.Type == KitType.daily ? 86400 : kit.CooldownSeconds;
             if (cooldown <= 0) return "None";
             var last = GetLast(rec, kit.Id);
@@ -659,15 +660,16 @@ namespace Carbon.Plugins
         private void LoadData()
         {
             // A missing file yields a fresh data set; a read error is logged and also falls back
-            // to empty data, so Init's own catch rarely fires.
+            // to empty data, which is not saved over the file, so Init's own catch rarely fires.
             try   { _data = Oxide.Core.Interface.Oxide.DataFileSystem.ReadObject<KitsData>("WardenKits") ?? new KitsData(); }
-            catch (Exception ex) { PrintError($"[WardenKits] LoadData — {ex.Message}"); _data = new KitsData(); }
+            catch (Exception ex) { PrintError($"[WardenKits] LoadData — {ex.Message}"); _data = new KitsData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
             // Write failures are logged and swallowed, so callers continue as if the save
             // succeeded.
+            if (_dataUnreadable) return;
             try   { Oxide.Core.Interface.Oxide.DataFileSystem.WriteObject("WardenKits", _data); }
             catch (Exception ex) { PrintError($"[WardenKits] SaveData — {ex.Message}"); }
         }

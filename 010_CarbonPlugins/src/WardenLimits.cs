@@ -20,7 +20,8 @@ namespace Carbon.Plugins
         {
             base.LoadConfig();
             try { _cfg = base.Config.ReadObject<Configuration>(); }
-            catch { _cfg = new Configuration(); SaveConfig(); }
+            // An unreadable file is reported and left as it is; the defaults run until it is fixed.
+            catch (Exception ex) { PrintError($"[WardenLimits] Config file could not be read, defaults used — {ex.Message}"); _cfg = new Configuration(); }
         }
 
         protected override void SaveConfig() => base.Config.WriteObject(_cfg, true);
@@ -77,7 +78,7 @@ namespace Carbon.Plugins
                 foreach (var a in _abandoned.Values)
                 {
                     if (a.OwnerSteamId != player.UserIDString) continue;
-                    if (a.State == "Warning" || a.State == "Decaying" || a.State == "Abandoned" || a.State == "Critical")
+                    if (a.State == "Warning" || a.State == "Decaying" || a.State == "Abandoned" || a.State == "Critical" || a.State == "PendingDemolish")
                     {
                         SendReply(player, $"<color=#f59e0b>[WardenLimits]</color> ⚠ One or more of your bases is {a.State} due to inactivity ({a.DaysInactive:F0} days). Log in regularly to prevent demolition.");
                         return;
@@ -145,7 +146,7 @@ namespace Carbon.Plugins
                 if (authList.Any(id => { if (ulong.TryParse(id, out var uid)) { var op = BasePlayer.FindByID(uid); if (op != null) return op.IsConnected; } return false; }))
                 {
                     foreach (var id in authList) RecordSeen(id);
-                    if (_abandoned.ContainsKey(tc.net.ID.Value)) { _abandoned.Remove(tc.net.ID.Value); SaveAbandoned(); }
+                    if (_abandoned.TryGetValue(tc.net.ID.Value, out var seen) && !seen.Exempt) { _abandoned.Remove(tc.net.ID.Value); SaveAbandoned(); }
                     continue;
                 }
                 double minDays = double.MaxValue;
@@ -162,7 +163,8 @@ namespace Carbon.Plugins
                 if (ov?.Exempt == true) continue;
 
                 var tier = _cfg.InactivityDecay.Tiers.Where(t => minDays >= t.DaysInactive).OrderByDescending(t => t.DaysInactive).FirstOrDefault();
-                if (tier == null) continue;
+                // An owner back in time for no tier is no longer abandoned; a later lapse starts a new grace period.
+                if (tier == null) { if (_abandoned.TryGetValue(tc.net.ID.Value, out var back) && !back.Exempt) _abandoned.Remove(tc.net.ID.Value); continue; }
                 float mult = ov?.DecayMultiplier > 0 ? ov.DecayMultiplier : tier.DecayMultiplier;
                 ulong tcId = tc.net.ID.Value;
                 var pos = tc.transform.position;
@@ -183,7 +185,7 @@ namespace Carbon.Plugins
                     var demolishOn = now.AddDays(_cfg.InactivityDecay.DemolishAfterAbandonDays);
                     if (string.IsNullOrEmpty(ab.DemolishAt)) ab.DemolishAt = demolishOn.ToString("o");
                     ab.State = "PendingDemolish";
-                    if (DateTime.TryParse(ab.DemolishAt, out var dt) && now >= dt) toDemolish.Add(tcId);
+                    if (DateTime.TryParse(ab.DemolishAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt) && now >= dt) toDemolish.Add(tcId);
                 }
                 if (mult > 1f) ApplyDecayToTcRange(tc, mult);
             }
@@ -239,12 +241,16 @@ namespace Carbon.Plugins
             arg.ReplyWith(JsonConvert.SerializeObject(new { enabled = _cfg.EntityLimits.Enabled, hard_block = _cfg.EntityLimits.HardBlock, soft_decay = _cfg.EntityLimits.SoftDecay, inactivity_decay_enabled = _cfg.InactivityDecay.Enabled, overrides_count = _overrides.Count, tiers = _cfg.InactivityDecay.Tiers.Count, tracked_players = _lastSeen.Count, abandoned_count = _abandoned.Count, pending_demolish = _abandoned.Values.Count(a => a.State == "PendingDemolish") }));
 
         [ConsoleCommand("wardenlimits.getabandoned")]
-        private void RconGetAbandoned(ConsoleSystem.Arg arg) =>
+        private void RconGetAbandoned(ConsoleSystem.Arg arg)
+        {
+            if (!arg.IsServerside) return;
             arg.ReplyWith(JsonConvert.SerializeObject(_abandoned.Values.ToList()));
+        }
 
         [ConsoleCommand("wardenlimits.exemptbase")]
         private void RconExemptBase(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (!ulong.TryParse(arg.GetString(0, ""), out ulong tcNetId)) { arg.ReplyWith("error: invalid tcNetId"); return; }
             bool exempt = arg.GetBool(1, true);
             if (_abandoned.TryGetValue(tcNetId, out var b)) { b.Exempt = exempt; if (exempt) b.State = "Exempt"; SaveAbandoned(); arg.ReplyWith("ok"); }
@@ -254,6 +260,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardenlimits.demolishnow")]
         private void RconDemolishNow(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (!ulong.TryParse(arg.GetString(0, ""), out ulong tcNetId)) { arg.ReplyWith("error: invalid tcNetId"); return; }
             DemolishAbandoned(tcNetId); arg.ReplyWith("ok");
         }
@@ -261,17 +268,22 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardenlimits.restorebase")]
         private void RconRestoreBase(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (!ulong.TryParse(arg.GetString(0, ""), out ulong tcNetId)) { arg.ReplyWith("error: invalid tcNetId"); return; }
             _abandoned.Remove(tcNetId); SaveAbandoned(); arg.ReplyWith("ok");
         }
 
         [ConsoleCommand("wardenlimits.getoverrides")]
-        private void RconGetOverrides(ConsoleSystem.Arg arg) =>
+        private void RconGetOverrides(ConsoleSystem.Arg arg)
+        {
+            if (!arg.IsServerside) return;
             arg.ReplyWith(JsonConvert.SerializeObject(_overrides.Values.ToList()));
+        }
 
         [ConsoleCommand("wardenlimits.setoverride")]
         private void RconSetOverride(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             var json = arg.GetString(0, "");
             if (string.IsNullOrEmpty(json)) { arg.ReplyWith("error: no json"); return; }
             try { var ov = JsonConvert.DeserializeObject<PlayerOverride>(json); _overrides[ov.SteamId] = ov; SaveOverrides(); arg.ReplyWith("ok"); }
@@ -281,6 +293,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardenlimits.getcounts")]
         private void RconGetCounts(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (!ulong.TryParse(arg.GetString(0, ""), out ulong steamId)) { arg.ReplyWith("error: invalid steamid"); return; }
             if (!_countCache.TryGetValue(steamId, out var counts)) { arg.ReplyWith("{}"); return; }
             arg.ReplyWith(JsonConvert.SerializeObject(new { building_blocks = counts.BuildingBlocks, deployables = counts.Deployables, storage = counts.Storage, turrets = counts.Turrets, vehicles = counts.Vehicles }));
@@ -292,6 +305,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardenlimits.setconfig")]
         private void RconSetConfig(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             var json = arg.GetString(0, "");
             if (string.IsNullOrEmpty(json)) { arg.ReplyWith("error: no json"); return; }
             try { _cfg = JsonConvert.DeserializeObject<Configuration>(json); SaveConfig(); arg.ReplyWith("ok"); }

@@ -13,6 +13,7 @@ namespace Carbon.Plugins
     public class WardenLoot : CarbonPlugin
     {
         private LootData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Dictionary<string, List<LootProfile>> _profileCache = new();
         private readonly System.Random _random = new System.Random();
 
@@ -178,7 +179,7 @@ namespace Carbon.Plugins
             arg.ReplyWith(JsonConvert.SerializeObject(found));
         }
 
-        private void LoadData() { try { _data = Interface.Oxide.DataFileSystem.ReadObject<LootData>("WardenLoot") ?? new(); } catch { _data = new(); } }
-        private void SaveData() { try { Interface.Oxide.DataFileSystem.WriteObject("WardenLoot", _data); } catch (Exception ex) { PrintError($"[WardenLoot] SaveData — {ex.Message}"); } }
+        private void LoadData() { try { _data = Interface.Oxide.DataFileSystem.ReadObject<LootData>("WardenLoot") ?? new(); } catch (Exception ex) { PrintError($"[WardenLoot] LoadData — {ex.Message}"); _data = new(); _dataUnreadable = true; } }
+        private void SaveData() { if (_dataUnreadable) return; try { Interface.Oxide.DataFileSystem.WriteObject("WardenLoot", _data); } catch (Exception ex) { PrintError($"[WardenLoot] SaveData — {ex.Message}"); } }
     }
 }

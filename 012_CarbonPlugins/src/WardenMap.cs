@@ -12,6 +12,7 @@ namespace Carbon.Plugins
     public class WardenMap : CarbonPlugin
     {
         private MapData   _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Dictionary<string, VendingMachineMapMarker> _liveMarkers =
             new Dictionary<string, VendingMachineMapMarker>();
 
@@ -68,6 +69,7 @@ namespace Carbon.Plugins
                 PrintError($"[WardenMap] FATAL: {ex.Message}");
                 // Falls back to an empty set so later commands and hooks never see a null _data.
                 _data = new MapData();
+                _dataUnreadable = true;
             }
         }
 
@@ -278,13 +280,14 @@ namespace Carbon.Plugins
         private void LoadData()
         {
             // A missing or unreadable data file yields an empty MapData rather than stopping
-            // initialisation.
+            // initialisation; an unreadable one is not written over.
             try { _data = Oxide.Core.Interface.Oxide.DataFileSystem.ReadObject<MapData>("WardenMap") ?? new MapData(); }
-            catch { _data = new MapData(); }
+            catch (Exception ex) { PrintError($"[WardenMap] LoadData — {ex.Message}"); _data = new MapData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Oxide.Core.Interface.Oxide.DataFileSystem.WriteObject("WardenMap", _data); }
             catch (Exception ex) { PrintError($"[WardenMap] SaveData — {ex.Message}"); }
         }

@@ -71,6 +71,7 @@ namespace Carbon.Plugins
         }
 
         private ProgressionData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         private Timer _playtimeTick;
         private Dictionary<string, DateTime> _sessionStart = new Dictionary<string, DateTime>();
 
@@ -479,11 +480,12 @@ namespace Carbon.Plugins
             // A missing or unreadable file yields a fresh ProgressionData. Its Levels list is
             // empty until Init fills in the defaults.
             try { _data = Interface.Oxide.DataFileSystem.ReadObject<ProgressionData>("WardenProgression") ?? new ProgressionData(); }
-            catch { _data = new ProgressionData(); }
+            catch (Exception ex) { PrintError($"[WardenProgression] LoadData — {ex.Message}"); _data = new ProgressionData(); _dataUnreadable = true; }
         }
 
         void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject("WardenProgression", _data); }
             catch (Exception ex) { PrintError($"[WardenProgression] SaveData — {ex.Message}"); }
         }

@@ -14,6 +14,7 @@ namespace Carbon.Plugins
     {
         const string BP_QUEUE_FILE  = "WardenSnapshot_pending";
         Dictionary<string, List<string>> _pendingBps = new();
+        bool _queueUnreadable; // the queue file could not be read at load, so it is not written over
 
         // ─ Snapshot dataclass ──────────────────────────────────────────────────
         class PlayerSnapshot
@@ -30,10 +31,12 @@ namespace Carbon.Plugins
         }
 
         // ─ Generic data file readers ──────────────────────────────────────────
+        // A missing file reads as null; an unreadable one is reported and the error passed on,
+        // so no caller writes an empty copy over it.
         T SafeRead<T>(string filename) where T : class
         {
             try { return Interface.Oxide.DataFileSystem.ReadObject<T>(filename); }
-            catch { return null; }
+            catch (Exception ex) { PrintError($"[WardenSnapshot] {filename} could not be read — {ex.Message}"); throw; }
         }
 
         // ─ Data class mirrors (for deserialising Oxide data files) ─────────────
@@ -56,6 +59,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardensnapshot.export")]
         void CmdExport(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             var stats  = SafeRead<StatsData>("WardenStats");
             var kits   = SafeRead<KitsData>("WardenKits");
             var econ   = SafeRead<EconomyData>("WardenEconomy");
@@ -127,6 +131,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardensnapshot.givebp")]
         void CmdGiveBp(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (arg.Args == null || arg.Args.Length < 2)
             { arg.ReplyWith("usage: wardensnapshot.givebp <steamid> <shortname>"); return; }
 
@@ -155,6 +160,7 @@ namespace Carbon.Plugins
 
         void SavePendingBps()
         {
+            if (_queueUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject(BP_QUEUE_FILE, _pendingBps); }
             catch (Exception ex) { PrintError($"[WardenSnapshot] Failed to save pending BP queue: {ex.Message}"); }
         }
@@ -182,6 +188,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardensnapshot.setstats")]
         void CmdSetStats(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (arg.Args == null || arg.Args.Length < 2)
             { arg.ReplyWith("usage: wardensnapshot.setstats <steamid> <json>"); return; }
 
@@ -208,6 +215,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardensnapshot.setclan")]
         void CmdSetClan(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (arg.Args == null || arg.Args.Length < 2)
             { arg.ReplyWith("usage: wardensnapshot.setclan <steamid> <tag>"); return; }
 
@@ -236,6 +244,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardensnapshot.setkits")]
         void CmdSetKits(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             if (arg.Args == null || arg.Args.Length < 2)
             { arg.ReplyWith("usage: wardensnapshot.setkits <steamid> <json>"); return; }
 
@@ -258,6 +267,7 @@ namespace Carbon.Plugins
         [ConsoleCommand("wardenblueprints.wipe")]
         void CmdWipeBps(ConsoleSystem.Arg arg)
         {
+            if (!arg.IsServerside) return;
             int count = 0;
             foreach (var player in BasePlayer.activePlayerList)
             {
@@ -288,7 +298,8 @@ namespace Carbon.Plugins
 
         void Init()
         {
-            _pendingBps = SafeRead<Dictionary<string, List<string>>>(BP_QUEUE_FILE) ?? new();
+            try { _pendingBps = SafeRead<Dictionary<string, List<string>>>(BP_QUEUE_FILE) ?? new(); }
+            catch { _queueUnreadable = true; }
             Puts($"[WardenSnapshot] Ready. Pending BP queues: {_pendingBps.Count}");
         }
 

@@ -55,6 +55,7 @@ namespace Carbon.Plugins
         // ── State ─────────────────────────────────────────────────────────────
 
         private SpawnData             _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
         /// <summary>
         /// Every player online at server init is added, so a plugin reload does not treat them as
         /// first joins.
@@ -105,6 +106,7 @@ namespace Carbon.Plugins
             // is kept in memory, so after a restart everyone counts as new again.
             bool isNew = !_hasSpawned.Contains(player.UserIDString);
             _hasSpawned.Add(player.UserIDString);
+            if (isNew ? !_data.Config.UseForNewPlayers : !_data.Config.UseForRespawns) return null;
 
             var zone = SelectZone(player, isNew);
             // Returning null leaves the spawn to the game's default choice.
@@ -128,7 +130,7 @@ namespace Carbon.Plugins
             // as returning.
             bool isNew = !_hasSpawned.Contains(player.UserIDString);
 
-            if (isNew && _data.Config.UseForNewPlayers && _data.Config.TeleportOnSpawn)
+            if (isNew && _data.Config.Enabled && _data.Config.UseForNewPlayers && _data.Config.TeleportOnSpawn)
             {
                 var zone = SelectZone(player, true);
                 var point = zone != null && zone.Points.Count > 0 ? SelectPoint(zone) : null;
@@ -299,14 +301,15 @@ namespace Carbon.Plugins
 
         private void LoadData()
         {
-            // An unreadable or missing file falls back to empty defaults; the file is then
-            // overwritten on the next save.
+            // An unreadable or missing file falls back to empty defaults; an unreadable one is
+            // reported and never overwritten.
             try { _data = Interface.Oxide.DataFileSystem.ReadObject<SpawnData>("WardenSpawn") ?? new SpawnData(); }
-            catch { _data = new SpawnData(); }
+            catch (Exception ex) { PrintError($"[WardenSpawn] LoadData — {ex.Message}"); _data = new SpawnData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject("WardenSpawn", _data); }
             catch (Exception ex) { PrintError($"[WardenSpawn] SaveData — {ex.Message}"); }
         }

@@ -18,6 +18,7 @@ namespace Carbon.Plugins
         // ── Data ──────────────────────────────────────────────────────────────
 
         private StatsData _data;
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         // ── Hooks ─────────────────────────────────────────────────────────────
 
@@ -34,6 +35,7 @@ namespace Carbon.Plugins
                 PrintError("[WardenStats] FATAL: LoadData failed — " + ex.Message);
                 // Ensures hooks and commands never run with a null _data.
                 _data = new StatsData();
+                _dataUnreadable = true;
             }
             Puts("[WardenStats] Ready.");
         }
@@ -494,14 +496,15 @@ namespace Carbon.Plugins
 
         private void LoadData()
         {
-            // A missing or unreadable file starts empty instead of failing. The file name must
-            // match the one in SaveData.
+            // A missing or unreadable file starts empty instead of failing; an unreadable one is
+            // not written over. The file name must match the one in SaveData.
             try { _data = Interface.Oxide.DataFileSystem.ReadObject<StatsData>("WardenStats") ?? new StatsData(); }
-            catch (Exception ex) { PrintError("[WardenStats] LoadData — " + ex.Message); _data = new StatsData(); }
+            catch (Exception ex) { PrintError("[WardenStats] LoadData — " + ex.Message); _data = new StatsData(); _dataUnreadable = true; }
         }
 
         private void SaveData()
         {
+            if (_dataUnreadable) return;
             try { Interface.Oxide.DataFileSystem.WriteObject("WardenStats", _data); }
             catch (Exception ex) { PrintError("[WardenStats] SaveData — " + ex.Message); }
         }

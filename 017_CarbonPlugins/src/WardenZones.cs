@@ -37,6 +37,7 @@ namespace Carbon.Plugins
         }
 
         private PluginData _data = new PluginData();
+        private bool _dataUnreadable; // the data file failed to load, so it is not written over
 
         // Cache: playerId to current zone id (empty = no zone)
         private readonly Dictionary<ulong, string?> _playerZoneCache = new Dictionary<ulong, string?>();
@@ -57,14 +58,16 @@ namespace Carbon.Plugins
             try
             {
                 // A missing file or a read that returns null falls back to defaults; a corrupt
-                // file is also replaced in memory and then overwritten on the next save.
+                // file is reported and falls back too, but is not written over.
                 _data = Oxide.Core.Interface.Oxide.DataFileSystem.ReadObject<PluginData>(Name) ?? new PluginData();
             }
-            catch { _data = new PluginData(); }
+            catch (Exception ex) { PrintError($"[WardenZones] LoadData — {ex.Message}"); _data = new PluginData(); _dataUnreadable = true; }
         }
 
-        void SaveData() =>
-            Oxide.Core.Interface.Oxide.DataFileSystem.WriteObject(Name, _data, false);
+        void SaveData()
+        {
+            if (!_dataUnreadable) Oxide.Core.Interface.Oxide.DataFileSystem.WriteObject(Name, _data, false);
+        }
 
         // Command: wardenzones.set
         // Called via RCON with the zone list as JSON.
