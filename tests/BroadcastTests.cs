@@ -81,5 +81,22 @@ namespace Warden.Tests
             foreach (var name in new[] { "WardenStats", "WardenKits", "WardenGuard", "WardenLimits_lastseen", "WardenSnapshot_pending", "WardenSpawn", "WardenZones", "WardenLoot" })
                 Assert.True(File.Exists(Path.Combine(Root, "data", name + ".json")), name);
         }
+
+        [Fact]
+        public void UnreadableFilesAreReportedAndNotWrittenOver()
+        {
+            Run("quit");
+            var names = new[] { "WardenBroadcast", "WardenChat", "WardenClans", "WardenCore_Clans", "WardenEconomy", "WardenEvents", "WardenGuard", "WardenKits",
+                "WardenLoot", "WardenMap", "WardenProgression", "WardenSnapshot_pending", "WardenSpawn", "WardenStats", "WardenZones" };
+            foreach (var name in names) File.WriteAllText(Path.Combine(Root, "data", name + ".json"), "{\"broken\": ");
+            File.WriteAllText(Path.Combine(Root, "config", "WardenLimits.json"), "{\"entity_limits\": {");
+            Start();
+            Has(Printed(), "[WardenCore] LoadData(WardenCore_Clans) — ");
+            Has(Printed(), "[WardenLimits] Config file could not be read, defaults used");
+            Assert.StartsWith("error: ", Reply("wardensnapshot.setstats " + A + " {\"kills\":1}"));
+            Run("connect " + A + " Alice", "wardenbr.setmessages []", "wardenspawn.setzones []", "save", "quit");
+            foreach (var name in names) Assert.Equal("{\"broken\": ", Data(Root, name));
+            Assert.Equal("{\"entity_limits\": {", File.ReadAllText(Path.Combine(Root, "config", "WardenLimits.json")));
+        }
     }
 }

@@ -245,6 +245,8 @@ namespace Warden.Tests
             Assert.Contains(StandIn.Server.Output, l => l == "[game] cargoship.call");
             Assert.True(Core.Events.TriggerEvent("heli", "test", "Look up"));
             Assert.Contains(StandIn.Server.Output, l => l == "[chat > all] <color=#f5a623>[Event]</color> Look up");
+            Assert.True(Core.Events.TriggerEvent("chinook", "test"));
+            Assert.Contains(StandIn.Server.Output, l => l == "[game] event.run chinook");
             Assert.False(Core.Events.TriggerEvent("nuke", "test"));
             var log = Core.Events.Data.Log;
             Assert.Equal(("nuke", false, "Unknown event type: nuke"), (log.Last().EventType, log.Last().Success, log.Last().Note));

@@ -47,6 +47,14 @@ namespace Warden.Tests
 
         protected static int Count(List<string> output, string fragment) => output.Count(l => l.Contains(fragment));
 
+        /// <summary>Runs a plugin's console command as a player's client sends it; returns its replies.</summary>
+        protected static List<string> FromClient(string plugin, string method, params string[] args)
+        {
+            var arg = new ConsoleSystem.Arg { Args = args, IsServerside = false };
+            Server.Invoke(Server.Plugins.Single(p => p.Name == plugin), method, arg);
+            return arg.Replies;
+        }
+
         protected static string Data(string root, string name) => File.ReadAllText(Path.Combine(root, "data", name + ".json"));
 
         public void Dispose()

@@ -173,6 +173,19 @@ namespace Warden.Tests
         }
 
         [Fact]
+        public void ConsoleCommandsFromAPlayersClientAreIgnored()
+        {
+            Reply("wardensnapshot.givebp " + A + " hatchet");
+            Assert.Empty(FromClient("WardenSnapshot", "CmdExport"));
+            Assert.Empty(FromClient("WardenSnapshot", "CmdGiveBp", A, "rifle.ak"));
+            Assert.Empty(FromClient("WardenSnapshot", "CmdSetStats", B, "{\"kills\":9}"));
+            Assert.Empty(FromClient("WardenSnapshot", "CmdWipeBps"));
+            Has(Run("inv " + A), "blueprints: hatchet");
+            Lacks(Run("inv " + A), "rifle.ak");
+            Assert.DoesNotContain("\"Kills\": 9", Data(Root, "WardenStats"));
+        }
+
+        [Fact]
         public void StatsRestoredThroughUnloadAndLoadKeepEverythingElse()
         {
             Run("connect " + B + " Bob", "hit " + A + " " + B + " 150", "wardenstats.setconfig {\"AnnounceKillStreak\":false}");
@@ -196,6 +209,9 @@ namespace Warden.Tests
             Assert.Equal("OK", Reply("wardenspawn.setconfig {\"SpawnRadius\":0}"));
             Run("connect " + A + " Alice");
             Has(Run("respawn " + A), "[spawn] Alice at (-50.0, 2.0, -50.0)");
+            Reply("wardenspawn.setconfig {\"SpawnRadius\":0,\"UseForRespawns\":false}");
+            Has(Run("respawn " + A), "[spawn] Alice at (0.0, 0.0, 0.0)");
+            Reply("wardenspawn.setconfig {\"SpawnRadius\":0}");
             Run("oxide.usergroup add " + A + " vipgroup");
             Assert.Contains(Enumerable.Range(0, 5), _ => Run("respawn " + A).Any(l => l.Contains("at (7.0, 7.0, 7.0)")));
             Assert.Contains("\"x\":", Reply("wardenspawn.getpos"));
@@ -212,6 +228,8 @@ namespace Warden.Tests
             Has(Run("wait 1"), "[teleport] Alice to (100.0, 1.0, 100.0)");
             Run("disconnect " + A, "connect " + A + " Alice");
             Lacks(Run("wait 1"), "[teleport]");
+            Reply("wardenspawn.setconfig {\"Enabled\":false,\"SpawnRadius\":0,\"TeleportOnSpawn\":true}");
+            Lacks(Run("connect " + B + " Bob", "wait 1"), "[teleport]");
         }
     }
 

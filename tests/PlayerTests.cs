@@ -38,6 +38,9 @@ namespace Warden.Tests
             Reply("wardenchat.setranks [{\"Id\":\"all\",\"Name\":\"All\"}]");
             Reply("wardenchat.setfilter [\"darn\"]");
             Assert.Equal(3, Count(Run("chat " + C + " darn it"), "*** it"));
+            int from = Printed().Count;
+            StandIn.Server.Chat(BasePlayer.activePlayerList.Single(p => p.UserIDString == C), "darn it", ConVar.Chat.ChatChannel.Clan);
+            Lacks(Printed().Skip(from).ToList(), "darn it");
             Reply("wardenchat.setconfig {\"FilterReplace\":false}");
             var blocked = Run("chat " + C + " darn it");
             Has(blocked, "[chat > Carol] <color=#f87171>Your message contains blocked words and was not sent.</color>");
@@ -152,6 +155,7 @@ namespace Warden.Tests
             Has(Run("chat " + A + " /clan deposit 5000"), "Insufficient balance.");
             Has(Run("chat " + B + " /clan withdraw 10"), "Only officers and owners can withdraw.");
             Has(Run("chat " + A + " /clan withdraw 20"), "Withdrew ⚙20 from clan bank.");
+            Has(Run("chat " + A + " /clan withdraw NaN", "chat " + A + " /clan deposit NaN"), "Invalid amount.");
             Has(Run("chat " + A + " /clan bank"), "Clan bank: <color=#f5a623>⚙30 Scrap Coin</color>");
             Assert.Contains("\"BalanceAfter\":70.0", Reply("wardeneconomy.gettransactions 1 " + A));
             Run("disconnect " + B);

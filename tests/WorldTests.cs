@@ -39,6 +39,12 @@ namespace Warden.Tests
             Assert.Contains("\"next\":\"Opens in ", Reply("wardenguard.raidstatus"));
             Assert.Contains("\"Name\":\"Wrap\"", Reply("wardenguard.getraidwindows"));
             Assert.Contains("\"raidHoursActive\":false", Reply("wardenguard.status"));
+            if (now.Hour * 60 + now.Minute < 1437)
+            {
+                // Open from 23:59 yesterday to 23:58 today: now is its after-midnight part, which belongs to yesterday.
+                Reply($"wardenguard.setraidwindows [{{\"Name\":\"Night\",\"DayOfWeek\":{(int)now.AddDays(-1).DayOfWeek},\"StartHour\":23,\"StartMinute\":59,\"EndHour\":23,\"EndMinute\":58}}]");
+                Assert.Contains("\"active\":true", Reply("wardenguard.raidstatus"));
+            }
             Has(Run("wardenguard.setconfig {}"), "[game] decay.scale 1");
         }
 
@@ -211,13 +217,29 @@ namespace Warden.Tests
             Assert.Contains("\"abandoned_count\":1", Reply("wardenlimits.status"));
             Has(Run("connect " + Idle + " Ida", "wait 5"), "One or more of your bases is Decaying due to inactivity (10 days)");
             Assert.Equal("ok", Reply("wardenlimits.exemptbase " + idle + " true"));
+            Run("wait 3600");
             Assert.Contains("\"state\":\"Exempt\"", Reply("wardenlimits.getabandoned"));
+            Assert.Equal("ok", Reply("wardenlimits.exemptbase " + idle + " false"));
+            Run("disconnect " + Idle, "wait 3600");
+            Assert.Equal("[]", Reply("wardenlimits.getabandoned"));
             Assert.Equal("ok", Reply("wardenlimits.restorebase " + idle));
             Assert.Equal("[]", Reply("wardenlimits.getabandoned"));
             Assert.Equal("error: base not tracked", Reply("wardenlimits.exemptbase " + idle));
             Assert.Equal("error: invalid tcNetId", Reply("wardenlimits.demolishnow x"));
             Has(Run("wardenlimits.demolishnow " + idle), "Demolished abandoned base (TC " + idle + ")");
             Assert.Empty(BaseNetworkable.serverEntities);
+        }
+
+        [Fact]
+        public void ConsoleCommandsFromAPlayersClientAreIgnored()
+        {
+            Run("spawn assets/prefabs/deployable/tool_cupboard/cupboard.tool.deployed.prefab " + A + " 0 0 0");
+            Assert.Empty(FromClient("WardenLimits", "RconDemolishNow", BaseNetworkable.serverEntities.Single().net.ID.Value.ToString()));
+            Assert.Empty(FromClient("WardenLimits", "RconSetOverride", "{\"steam_id\":\"" + A + "\",\"exempt\":true}"));
+            Assert.Empty(FromClient("WardenLimits", "RconSetConfig", "{\"entity_limits\":{\"solo_turrets\":1}}"));
+            Assert.Single(BaseNetworkable.serverEntities);
+            Assert.Equal("[]", Reply("wardenlimits.getoverrides"));
+            Assert.Contains("\"solo_turrets\":10", Reply("wardenlimits.getconfig"));
         }
 
         [Fact]
