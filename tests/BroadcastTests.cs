@@ -86,7 +86,7 @@ namespace Warden.Tests
         public void UnreadableFilesAreReportedAndNotWrittenOver()
         {
             Run("quit");
-            var names = new[] { "WardenBroadcast", "WardenChat", "WardenClans", "WardenCore_Clans", "WardenEconomy", "WardenEvents", "WardenGuard", "WardenKits",
+            var names = new[] { "WardenBroadcast", "WardenChat", "WardenClans", "WardenCore_Clans", "WardenEconomy", "WardenEvents", "WardenGuard", "WardenKits", "WardenLimits_overrides",
                 "WardenLoot", "WardenMap", "WardenProgression", "WardenSnapshot_pending", "WardenSpawn", "WardenStats", "WardenZones" };
             foreach (var name in names) File.WriteAllText(Path.Combine(Root, "data", name + ".json"), "{\"broken\": ");
             File.WriteAllText(Path.Combine(Root, "config", "WardenLimits.json"), "{\"entity_limits\": {");

@@ -28,7 +28,7 @@ namespace Carbon.Plugins
         protected override void LoadDefaultConfig() => _cfg = new Configuration();
 
         private void LoadOverrides() => _overrides = Interface.Oxide.DataFileSystem.ReadObject<Dictionary<string, PlayerOverride>>("WardenLimits_overrides") ?? new Dictionary<string, PlayerOverride>();
-        private void SaveOverrides() => Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_overrides", _overrides);
+        private void SaveOverrides() { if (!_dataUnreadable) Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_overrides", _overrides); }
         private PlayerOverride GetOrCreateOverride(string steamId)
         {
             if (!_overrides.TryGetValue(steamId, out var ov)) { ov = new PlayerOverride { SteamId = steamId }; _overrides[steamId] = ov; }
@@ -36,7 +36,7 @@ namespace Carbon.Plugins
         }
 
         private void LoadLastSeen() => _lastSeen = Interface.Oxide.DataFileSystem.ReadObject<Dictionary<string, long>>("WardenLimits_lastseen") ?? new Dictionary<string, long>();
-        private void SaveLastSeen() => Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_lastseen", _lastSeen);
+        private void SaveLastSeen() { if (!_dataUnreadable) Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_lastseen", _lastSeen); }
         private void RecordSeen(string steamId) => _lastSeen[steamId] = DateTime.UtcNow.Ticks;
         private double DaysInactive(string steamId)
         {
@@ -45,7 +45,7 @@ namespace Carbon.Plugins
         }
 
         private void LoadAbandoned() => _abandoned = Interface.Oxide.DataFileSystem.ReadObject<Dictionary<ulong, AbandonedBase>>("WardenLimits_abandoned") ?? new Dictionary<ulong, AbandonedBase>();
-        private void SaveAbandoned() => Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_abandoned", _abandoned);
+        private void SaveAbandoned() { if (!_dataUnreadable) Interface.Oxide.DataFileSystem.WriteObject("WardenLimits_abandoned", _abandoned); }
 
         #endregion
 
@@ -55,9 +55,9 @@ namespace Carbon.Plugins
         {
             permission.RegisterPermission(_cfg.ExemptPermission, this);
             permission.RegisterPermission(_cfg.AdminPermission, this);
-            LoadOverrides();
-            LoadLastSeen();
-            LoadAbandoned();
+            // An unreadable data file is reported, and none of the three is written over.
+            try { LoadOverrides(); LoadLastSeen(); LoadAbandoned(); }
+            catch (Exception ex) { PrintError($"[WardenLimits] LoadData — {ex.Message}"); _dataUnreadable = true; }
             if (_cfg.InactivityDecay.Enabled)
                 timer.Every(_cfg.InactivityDecay.CheckIntervalMinutes * 60f, RunDecayCheck);
             timer.Every(300f, RebuildCountCache);
@@ -563,6 +563,7 @@ namespace Carbon.Plugins
         private Dictionary<ulong, AbandonedBase> _abandoned = new Dictionary<ulong, AbandonedBase>();
         private Dictionary<ulong, EntityCounts> _countCache = new Dictionary<ulong, EntityCounts>();
         private Dictionary<ulong, DateTime> _lastWarnTime = new Dictionary<ulong, DateTime>();
+        private bool _dataUnreadable; // a data file failed to load, so none is written over
 
         #endregion
     }
