@@ -122,13 +122,15 @@ namespace WardenCore
             return e;
         }
 
-        public void BindExtraByTag(string clanId, string tag)
+        /// <summary>True when an unbound legacy extra was bound to the clan.</summary>
+        public bool BindExtraByTag(string clanId, string tag)
         {
-            if (string.IsNullOrEmpty(tag)) return;
+            if (string.IsNullOrEmpty(tag)) return false;
             // Only unbound extras (empty Id) are taken, ignoring tag case, so an extra that is
             // already bound is never rebound.
             var e = _data.Extras.FirstOrDefault(x => string.Equals(x.LegacyTag, tag, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(x.Id));
             if (e != null) e.Id = clanId;
+            return e != null;
         }
 
         public double GetBank(string clanId) => Extra(clanId)?.BankBalance ?? 0;
@@ -201,8 +203,7 @@ namespace WardenCore
         public void ApplyClaim(PendingClaim claim, string officialId)
         {
             if (claim == null || string.IsNullOrEmpty(officialId)) return;
-            bool legacy = _data.Extras.Any(x => string.Equals(x.LegacyTag, claim.Tag, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(x.Id));
-            BindExtraByTag(officialId, claim.Tag);
+            bool legacy = BindExtraByTag(officialId, claim.Tag);
             var e = Extra(officialId, true);
             if (!legacy) e.BankBalance += claim.BankBalance;
             e.LegacyTag = claim.Tag;
