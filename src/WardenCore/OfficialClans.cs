@@ -92,10 +92,10 @@ namespace WardenCore
                 var b = Prop(ct, "Server", "Backend");
                 if (b != null) return b;
             }
-            var abstractBack = FindType("LocalClanBackend", "ClanBackend");
-            if (abstractBack != null)
+            var backendType = FindType("LocalClanBackend", "ClanBackend");
+            if (backendType != null)
             {
-                var inst = Prop(abstractBack, "Instance", "Server");
+                var inst = Prop(backendType, "Instance", "Server");
                 if (inst != null) return inst;
             }
             return null;

@@ -172,10 +172,10 @@ namespace Carbon.Plugins
                 else
                 {
                     var expiryStr = mute.IsPermanent ? " (permanent)" : $" (expires in {FormatTime(mute.ExpiresAt - Now())})";
-                    var msgParts = _data.Config.ShowMuteExpiry
+                    var mutedMsg = _data.Config.ShowMuteExpiry
                         ? $"<color=#f87171>{_data.Config.MutedMessage}{expiryStr}</color>"
                         : $"<color=#f87171>{_data.Config.MutedMessage}</color>";
-                    SendReply(player, msgParts);
+                    SendReply(player, mutedMsg);
                     LogEntry(sid, name, message, channel.ToString().ToLower(), false, true);
                     // Returning non-null from this hook stops the server sending the message.
                     // Muted attempts are still logged, with WasMuted set.

@@ -560,7 +560,7 @@ namespace Carbon.Plugins
             // transfer adds no wallet.
             EnsureWallet(targetSteam, targetDisplayName);
             var receiverWallet = _data.Wallets[targetSteam];
-            string targetName2  = receiverWallet.DisplayName;
+            string receiverName = receiverWallet.DisplayName;
 
             senderWallet.Balance   -= amount;
             senderWallet.LifetimeSpent += amount;
@@ -571,11 +571,11 @@ namespace Carbon.Plugins
             receiverWallet.LifetimeEarned += amount;
             receiverWallet.LastUpdated = Now();
 
-            LogTx(player.UserIDString, player.displayName, "transfer_out", null, null, -amount, senderWallet.Balance, "Transfer to " + targetName2);
-            LogTx(targetSteam, targetName2, "transfer_in", null, null, amount, receiverWallet.Balance, "Transfer from " + player.displayName);
+            LogTx(player.UserIDString, player.displayName, "transfer_out", null, null, -amount, senderWallet.Balance, "Transfer to " + receiverName);
+            LogTx(targetSteam, receiverName, "transfer_in", null, null, amount, receiverWallet.Balance, "Transfer from " + player.displayName);
             SaveData();
 
-            SendReply(player, $"<color=#f5a623>💸 Sent {amount:F0} {_data.Config.CurrencySymbol} to {targetName2}. Balance: {senderWallet.Balance:F0}</color>");
+            SendReply(player, $"<color=#f5a623>💸 Sent {amount:F0} {_data.Config.CurrencySymbol} to {receiverName}. Balance: {senderWallet.Balance:F0}</color>");
             NotifyPlayer(targetSteam, $"<color=#4ade80>💸 {player.displayName} sent you {amount:F0} {_data.Config.CurrencySymbol}. Balance: {receiverWallet.Balance:F0}</color>");
         }
 

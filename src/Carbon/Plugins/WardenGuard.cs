@@ -143,8 +143,8 @@ namespace Carbon.Plugins
                 FetchBanCache();
                 // Oxide timers take seconds, so minutes times 60 gives the interval; the default
                 // of 5 gives 300 seconds.
-                int refreshMs = _data.Config.BanCacheRefreshMins * 60;
-                _banRefreshTimer = timer.Every(refreshMs, FetchBanCache);
+                int refreshSecs = _data.Config.BanCacheRefreshMins * 60;
+                _banRefreshTimer = timer.Every(refreshSecs, FetchBanCache);
                 Puts($"[WardenGuard] Network ban enforcement active — refresh every {_data.Config.BanCacheRefreshMins}min");
             }
             else if (_data.Config.EnableNetworkBans)
@@ -524,8 +524,8 @@ namespace Carbon.Plugins
                 // The old timer is destroyed first so that two timers do not fetch in parallel.
                 _banRefreshTimer?.Destroy();
                 FetchBanCache();
-                int refreshMs = _data.Config.BanCacheRefreshMins * 60;
-                _banRefreshTimer = timer.Every(refreshMs, FetchBanCache);
+                int refreshSecs = _data.Config.BanCacheRefreshMins * 60;
+                _banRefreshTimer = timer.Every(refreshSecs, FetchBanCache);
             }
 
             arg.ReplyWith("OK licence token updated — ban cache refreshing");

@@ -117,8 +117,8 @@ namespace Carbon.Plugins
             // Stats
             if (stats?.Players != null && stats.Players.TryGetValue(sid, out var statRec))
             {
-                var deaths = statRec.Deaths == 0 ? statRec.Kills : (double)statRec.Kills / statRec.Deaths;
-                snap.StatsJson = JsonConvert.SerializeObject(new { kills = statRec.Kills, deaths = statRec.Deaths, suicides = statRec.Suicides, headshots = statRec.Headshots, kd = System.Math.Round(deaths, 2) });
+                var kdr = statRec.Deaths == 0 ? statRec.Kills : (double)statRec.Kills / statRec.Deaths;
+                snap.StatsJson = JsonConvert.SerializeObject(new { kills = statRec.Kills, deaths = statRec.Deaths, suicides = statRec.Suicides, headshots = statRec.Headshots, kd = System.Math.Round(kdr, 2) });
             }
 
             // Clan
