@@ -19,8 +19,7 @@ namespace WardenCore
         /// </summary>
         private static Type FindType(params string[] names)
         {
-            var asms = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (var a in asms)
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type t = null;
                 try

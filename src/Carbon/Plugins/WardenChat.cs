@@ -259,7 +259,7 @@ namespace Carbon.Plugins
                     var team = RelationshipManager.ServerInstance?.FindPlayersTeam(player.userID);
                     if (team != null)
                         foreach (var memberId in team.members)
-                            BasePlayer.activePlayerList.FirstOrDefault(p => (ulong)p.userID == memberId)
+                            BasePlayer.activePlayerList.FirstOrDefault(p => p.userID == memberId)
                                 ?.SendConsoleCommand("chat.add", 1, sid, formatted);
                     else
                         player.SendConsoleCommand("chat.add", 1, sid, formatted);

@@ -351,7 +351,6 @@ namespace Carbon.Plugins
         [ChatCommand("clan")]
         void ChatClan(BasePlayer player, string cmd, string[] args)
         {
-            var sid = player.UserIDString;
             if (args.Length == 0) { ShowClanInfo(player); return; }
 
             switch (args[0].ToLower())

@@ -555,10 +555,9 @@ namespace Carbon.Plugins
             var senderWallet = _data.Wallets[player.UserIDString];
             if (senderWallet.Balance < amount) { SendReply(player, $"<color=#f87171>Insufficient funds. You have {senderWallet.Balance:F0} {_data.Config.CurrencySymbol}.</color>"); return; }
 
-            string targetDisplayName = targetPlayer?.displayName;
             // The receiver's wallet is created only after funds are confirmed, so a failed
             // transfer adds no wallet.
-            EnsureWallet(targetSteam, targetDisplayName);
+            EnsureWallet(targetSteam, targetPlayer?.displayName);
             var receiverWallet = _data.Wallets[targetSteam];
             string receiverName = receiverWallet.DisplayName;
 

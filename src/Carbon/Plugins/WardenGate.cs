@@ -378,9 +378,7 @@ namespace Carbon.Plugins
             if (_data.Config.AnnounceAssignment)
             {
                 var grpStr = expiresAt == 0 ? "permanently" : $"for {FormatDuration(durationSeconds)}";
-                var p = BasePlayer.activePlayerList.FirstOrDefault(x => x.UserIDString == steamId);
-                var displayName = _data.Players[steamId].DisplayName;
-                Server.Broadcast($"<color=#f5a623>[WardenGate]</color> <color={group.Colour}>{displayName}</color> has been assigned <color={group.Colour}>{group.Name}</color> {grpStr}.");
+                Server.Broadcast($"<color=#f5a623>[WardenGate]</color> <color={group.Colour}>{_data.Players[steamId].DisplayName}</color> has been assigned <color={group.Colour}>{group.Name}</color> {grpStr}.");
             }
             Puts($"[WardenGate] Assigned {group.Name} to {steamId} expiry={durationSeconds}s");
         }
@@ -407,8 +405,7 @@ namespace Carbon.Plugins
                         // or colour to show.
                         if (_data.Config.AnnounceExpiry && group != null)
                         {
-                            var displayName = pd.Value.DisplayName;
-                            Server.Broadcast($"<color=#64748b>[WardenGate]</color> <color={group.Colour}>{displayName}</color>'s <color={group.Colour}>{group.Name}</color> group has expired.");
+                            Server.Broadcast($"<color=#64748b>[WardenGate]</color> <color={group.Colour}>{pd.Value.DisplayName}</color>'s <color={group.Colour}>{group.Name}</color> group has expired.");
                         }
                         Puts($"[WardenGate] Expired group {gkv.Key} for {pd.Key}");
                     }

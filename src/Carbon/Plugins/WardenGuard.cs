@@ -238,21 +238,21 @@ namespace Carbon.Plugins
             {
                 // With offline protection on, any damage is allowed while the owner is connected.
                 // The rules below then apply only while the owner is offline.
-                if (BasePlayer.activePlayerList.Any(p => (ulong)p.userID == ownerId))
+                if (BasePlayer.activePlayerList.Any(p => p.userID == ownerId))
                     return null;
             }
 
-            if (_data.Config.AllowSelfDamage && (ulong)attacker.userID == ownerId)
+            if (_data.Config.AllowSelfDamage && attacker.userID == ownerId)
                 return null;
 
             if (_data.Config.AllowTeamDamage)
             {
                 // Team damage is only excused when the owner is online, because the owner is
                 // looked up in the active player list.
-                var ownerPlayer = BasePlayer.activePlayerList.FirstOrDefault(p => (ulong)p.userID == ownerId);
+                var ownerPlayer = BasePlayer.activePlayerList.FirstOrDefault(p => p.userID == ownerId);
                 if (ownerPlayer != null)
                 {
-                    var team = RelationshipManager.ServerInstance?.FindPlayersTeam((ulong)attacker.userID);
+                    var team = RelationshipManager.ServerInstance?.FindPlayersTeam(attacker.userID);
                     if (team != null && team.members.Contains(ownerId))
                         return null;
                 }

@@ -418,7 +418,7 @@ namespace Carbon.Plugins
                 var last      = GetLast(rec, kit.Id);
                 // With no recorded claim, last is 0, so the elapsed time is the whole epoch span
                 // and remaining is negative, meaning ready.
-                var remaining = (long)effectiveCooldown - (Now() - last);
+                var remaining = effectiveCooldown - (Now() - last);
                 if (remaining > 0)
                 { reason = $"'{kit.Name}' is on cooldown — {FormatTime(remaining)} remaining."; return ClaimResult.OnCooldown; }
             }

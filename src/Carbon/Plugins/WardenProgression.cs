@@ -95,10 +95,9 @@ namespace Carbon.Plugins
             foreach (var player in BasePlayer.activePlayerList)
                 _sessionStart[player.UserIDString] = DateTime.UtcNow;
 
-            int every = _data.Config.PlaytimeTickMins;
             // A PlaytimeTickMins of zero or less gives a non-positive interval. The value is read
             // once here and again only when the config is replaced through setconfig.
-            _playtimeTick = timer.Every(every * 60f, PlaytimeTick);
+            _playtimeTick = timer.Every(_data.Config.PlaytimeTickMins * 60f, PlaytimeTick);
             Puts("[WardenProgression] Ready.");
         }
 
