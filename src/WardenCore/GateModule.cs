@@ -48,9 +48,6 @@ namespace WardenCore
             public string BadgePrefix    = "";
             public int    Priority       = 0;
             public bool   AutoExpire     = false;
-            /// <summary>
-            /// 30 days
-            /// </summary>
             public long   DefaultDuration= 2592000; // 30 days
         }
 

@@ -63,9 +63,6 @@ namespace WardenCore
             public ulong  SkinId      = 0;
             public int    MinAmount   = 1;
             public int    MaxAmount   = 1;
-            /// <summary>
-            /// 0.0 - 1.0
-            /// </summary>
             public float  Chance      = 1f;   // 0.0 - 1.0
         }
 
@@ -77,9 +74,6 @@ namespace WardenCore
             public string          ContainerPrefab = "";  // e.g. "crate_normal"
             public string          ContainerSkin   = "";  // e.g. "2773968028" — empty = any
             public List<LootItem>  Items           = new();
-            /// <summary>
-            /// remove Facepunch default loot
-            /// </summary>
             public bool            ClearDefault    = true; // remove Facepunch default loot
             public int             MinSlots        = 1;
             public int             MaxSlots        = 6;

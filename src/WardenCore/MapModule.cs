@@ -43,14 +43,8 @@ namespace WardenCore
             public string Name    = "Marker";
             public float  X;
             public float  Z;
-            /// <summary>
-            /// 0 = point, &gt;0 = circle radius
-            /// </summary>
             public float  Radius  = 0;   // 0 = point, >0 = circle radius
             public bool   Enabled = true;
-            /// <summary>
-            /// generic, safezone, vault, raid, trader, custom
-            /// </summary>
             public string Type    = "generic";  // generic, safezone, vault, raid, trader, custom
             public string Colour  = "#f5a623";
             public string Icon    = "";

@@ -137,9 +137,6 @@ namespace WardenCore
             public int    Level              = 1;
             public long   XPRequired         = 100;
             public int    SkillPointsAwarded = 1;
-            /// <summary>
-            /// console command when reached
-            /// </summary>
             public string Reward             = "";   // console command when reached
             public string Announcement       = "";
         }

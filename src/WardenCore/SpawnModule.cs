@@ -76,9 +76,6 @@ namespace WardenCore
             public bool  Enabled          = true;
             public bool  UseForNewPlayers = true;
             public bool  UseForRespawns   = true;
-            /// <summary>
-            /// scatter radius in metres
-            /// </summary>
             public float SpawnRadius      = 2f;   // scatter radius in metres
             public bool  TeleportOnSpawn  = false;
         }
