@@ -112,7 +112,7 @@ namespace WardenCore
             {
                 Id          = Guid.NewGuid().ToString("N").Substring(0, 12),
                 SteamId     = steamId,
-                PlayerName  = name                                                               ?? steamId,
+                PlayerName  = name ?? steamId,
                 Type        = type,
                 ItemId      = itemId,
                 ItemName    = itemName,

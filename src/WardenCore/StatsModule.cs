@@ -36,8 +36,8 @@ namespace WardenCore
         {
             if (!_data.Players.ContainsKey(steamId))
                 _data.Players[steamId] = new PlayerStats
-                    { SteamId = steamId, DisplayName = displayName                             ?? steamId, FirstSeen = WardenCoreExtension.Now() };
-            else if (displayName                                                               != null)
+                    { SteamId = steamId, DisplayName = displayName ?? steamId, FirstSeen = WardenCoreExtension.Now() };
+            else if (displayName != null)
                 _data.Players[steamId].DisplayName = displayName;
         }
 
@@ -51,8 +51,8 @@ namespace WardenCore
             p.PlaytimeSecs += WardenCoreExtension.Now() - p.SessionStart;
             // Zero marks the session as closed; FlushSession and SeedActivePlayers both test for
             // it.
-            p.SessionStart =  0;
-            p.LastSeen     =  WardenCoreExtension.Now();
+            p.SessionStart = 0;
+            p.LastSeen     = WardenCoreExtension.Now();
         }
 
         // ----------------------------------------------------------

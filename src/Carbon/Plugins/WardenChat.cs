@@ -237,7 +237,7 @@ namespace Carbon.Plugins
                     var tag = WardenClans.Call("API_GetClanTag", sid) as string;
                     // Any result that is not a string, including a missing hook, leaves the tag
                     // empty.
-                    if (tag != null && !string.IsNullOrEmpty(tag))
+                    if (!string.IsNullOrEmpty(tag))
                         clanTag = tag;
                 }
 
