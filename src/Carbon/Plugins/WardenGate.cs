@@ -377,8 +377,8 @@ namespace Carbon.Plugins
             SaveData();
             if (_data.Config.AnnounceAssignment)
             {
-                var grpStr = expiresAt == 0 ? "permanently" : $"for {FormatDuration(durationSeconds)}";
-                Server.Broadcast($"<color=#f5a623>[WardenGate]</color> <color={group.Colour}>{_data.Players[steamId].DisplayName}</color> has been assigned <color={group.Colour}>{group.Name}</color> {grpStr}.");
+                var durStr = expiresAt == 0 ? "permanently" : $"for {FormatDuration(durationSeconds)}";
+                Server.Broadcast($"<color=#f5a623>[WardenGate]</color> <color={group.Colour}>{_data.Players[steamId].DisplayName}</color> has been assigned <color={group.Colour}>{group.Name}</color> {durStr}.");
             }
             Puts($"[WardenGate] Assigned {group.Name} to {steamId} expiry={durationSeconds}s");
         }
